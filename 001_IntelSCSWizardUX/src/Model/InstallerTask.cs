@@ -1,0 +1,17 @@
+namespace Intel.SCS.WizardUX.Model
+{
+    //--------------------------------------------------------
+    public enum InstallerTask
+    {
+        /// <summary>
+        /// Default value
+        /// </summary>
+        Preserve,
+        Install,
+        ReInstall,
+        Remove,
+        Change,
+        Upgrade
+    }
+    //--------------------------------------------------------
+}

@@ -1,0 +1,60 @@
+using System.IO;
+using System.Reflection;
+
+namespace Intel.SCS.ACIWizard.Model.DAL
+{
+    class ResourceExtractor
+    {
+        public static bool ExtractFile(string filename, string destinationFolder)
+        {
+            Assembly assembly        = Assembly.GetExecutingAssembly();
+            BinaryReader objBincopyExe = null;
+
+            try
+            {
+                objBincopyExe = new BinaryReader(assembly.GetManifestResourceStream(
+                     string.Format("Intel.SCS.ACIWizard.Resources.{0}", filename))
+                     );
+
+            }
+            catch (System.Exception ex)
+            {
+                throw new System.Exception(Intel.SCS.ACIWizard.Properties.Resources.Cannot_extract_embedded_resource__ + filename, ex);
+            }
+
+            return SaveDLL(objBincopyExe, filename, destinationFolder);
+
+        }
+
+        private static bool SaveDLL(BinaryReader dll, string filename, string destinationFolder)
+        {
+            string destPath = destinationFolder;
+            
+            try
+            {
+                // Folder there or not, not a problem
+                if (!Directory.Exists(destPath))
+                {
+                    Directory.CreateDirectory(destPath);
+                }
+
+                string path = Path.Combine(destPath, filename);
+                
+                using (FileStream objfilestream = new FileStream(path, FileMode.Create))
+                {
+                    objfilestream.SetLength(dll.BaseStream.Length);
+                    using (BinaryWriter sw = new BinaryWriter(objfilestream))
+                        sw.Write(dll.ReadBytes((int)dll.BaseStream.Length));
+
+                    var fi = new FileInfo(path);
+                };
+            }
+            catch (System.Exception)
+            {
+                return false;
+                
+            }
+            return true;
+        }
+    }
+}

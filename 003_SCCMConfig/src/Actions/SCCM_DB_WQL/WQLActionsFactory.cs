@@ -1,0 +1,13 @@
+using SCCMConfig.DAL;
+using SCCMConfig.Domain;
+
+namespace SCCMConfig.Actions.SCCM_DB_WQL {
+    public class WQLActionsFactory {
+
+        public static WQLActionsBase CreateInstance(SCCMInstallationProperties pProps, SCSProperties pSCSProps) {
+            if (!pProps.Is2012) return new WQLActions2007(pProps, pSCSProps);
+            var wqlg2012 = new WQLActions2012(pProps, pSCSProps);
+            return wqlg2012;
+        }
+    }
+}

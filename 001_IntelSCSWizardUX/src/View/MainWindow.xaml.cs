@@ -98,7 +98,17 @@ namespace Intel.SCS.WizardUX.View
 
         private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
-
+            var mMainVMD = (MainViewModel)DataContext;
+            var closing = mMainVMD.ClosingCommand;
+            if (closing.CanExecute(null))
+            {
+                closing.Execute(null);
+            }
+            else
+            {
+                e.Cancel = true;
+                mMainVMD.CancelClosingCommand.Execute(null);
+            }
         }
 
         #region Properties

@@ -124,7 +124,7 @@ namespace ScsStrings.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to AMT_GUID.
+        ///   Looks up a localized string similar to a5e80b51-5429-4904-b412-589470884e97.
         /// </summary>
         public static string AMT_GUID {
             get {

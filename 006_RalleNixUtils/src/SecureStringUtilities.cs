@@ -8,7 +8,7 @@ using System.Security.Cryptography;
 using System.Windows.Forms;
 using System.Drawing;
 using System.Runtime.Remoting;
-using CallarelStrings;
+using ScsStrings;
 
 namespace RalleNix.Utils
 {
@@ -152,8 +152,8 @@ namespace RalleNix.Utils
                 textBox.Text = string.Empty.PadRight(8, '*');
             }
 
-            buttonOk.Text = global::CallarelStrings.Properties.Localised.OK;
-            buttonCancel.Text = global::CallarelStrings.Properties.Localised.Cancel;
+            buttonOk.Text = global::ScsStrings.Properties.Localised.OK;
+            buttonCancel.Text = global::ScsStrings.Properties.Localised.Cancel;
             buttonOk.DialogResult = DialogResult.OK;
             buttonCancel.DialogResult = DialogResult.Cancel;
 

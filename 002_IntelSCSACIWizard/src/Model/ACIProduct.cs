@@ -186,7 +186,7 @@ namespace Intel.SCS.ACIWizard.Model
                     return;
 
                 //Didn't include SCS? bye..
-                if (!IntelLRK.GetSubKeyNames().Contains(_SCSRegistryKeyPortion))
+                if (!IntelLRK.GetSubKeyNames().Contains(_SCSRegistryKeyPortion, StringComparer.OrdinalIgnoreCase))
                     return;
 
                 //This would be the SCS key.
@@ -197,7 +197,7 @@ namespace Intel.SCS.ACIWizard.Model
                     return;
 
                 //As long as the addon is the only sub-key component, delete it
-                if ((SCSRK.GetSubKeyNames().Count() > 0) && SCSRK.GetSubKeyNames().Contains(_addonRegistryKeyPortion))
+                if ((SCSRK.GetSubKeyNames().Count() > 0) && SCSRK.GetSubKeyNames().Contains(_addonRegistryKeyPortion, StringComparer.OrdinalIgnoreCase))
                     SCSRK.DeleteSubKeyTree(_addonRegistryKeyPortion);
 
                 //Still other components are in Intel(R) Setup and cofiguration software key. bye

@@ -37,9 +37,9 @@ namespace Intel.SCS.ACIWizard.View
             {
                 return new List<FeatureMode>
                            {
-                               new FeatureMode("DISCOVER", false){Description=Resources.FeatureModeDiscover},
-                               new FeatureMode("CONFIGURE", false){Description=Resources.FeatureModeConfigure},
-                               new FeatureMode("UNCONFIGURE", false){Description=Resources.FeatureModeUnconfigure},
+                               new FeatureMode("DISCOVER", false){Description=Properties.Resources.FeatureModeDiscover},
+                               new FeatureMode("CONFIGURE", false){Description=Properties.Resources.FeatureModeConfigure},
+                               new FeatureMode("UNCONFIGURE", false){Description=Properties.Resources.FeatureModeUnconfigure},
                            };
             }
         }

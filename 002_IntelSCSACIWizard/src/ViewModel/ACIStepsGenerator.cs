@@ -24,7 +24,7 @@ namespace Intel.SCS.ACIWizard.ViewModel
 
                 bool userAllowsClosing = true;
 
-                SCSUICommons.Controls.MessageBoxView.Ask(Intel.SCS.ACIWizard.Properties.Resources.ConfirmExit, b => { userAllowsClosing = b ?? false; });
+                SCSUICommons.Controls.MessageBoxView.Ask(Intel.SCS.ACIWizard.Properties.Resources.ConfirmExit, b => { userAllowsClosing = b ?? false; }, false);
                 
                 return userAllowsClosing;
             }

@@ -5,7 +5,6 @@ using System.Linq;
 
 using Intel.SCS.ACIWizard.Model.BLL.Features;
 using Intel.SCS.ACIWizard.Properties;
-using Intel.SCS.SCSWmi.Common;
 using Intel.SCS.WizardUX.Model;
 using Intel.SCS.WizardUX.ViewModel;
 

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Runtime.InteropServices;
 
 using Intel.SCS.ACIWizard.Properties;
-using Intel.SCS.WizardUX.Helpers;
 using Intel.SCS.WizardUX.Model;
 using Intel.SCS.WizardUX.View;
 using Intel.SCS.WizardUX.ViewModel;

@@ -209,7 +209,7 @@ namespace Intel.SCS.ACIWizard.ViewModel
             else
             {
                 PathToProfileFile = tempProfileProperties.ProfileName;
-                CurrentPassword = tempProfileProperties.ProfileEncryptionPassword;
+                CurrentPassword = tempProfileProperties.ProfileEncryptionPassword ?? new SecureString();
                 foreach (var feature in PossibleModes.Where(x => x.Name == "CONFIGURE" || x.Name == "MAINTENANCE"))
                 {
                     feature.CanChooseThisMode = true;

@@ -56,6 +56,7 @@ namespace Intel.SCS.ACIWizard.ViewModel
         public override bool InitilizeInfo(out string err)
         {
             bool testConnection = base.InitilizeInfo(out err);
+            ExecutionDone = !string.IsNullOrEmpty(RCSAddress);
             return testConnection;
         }
 

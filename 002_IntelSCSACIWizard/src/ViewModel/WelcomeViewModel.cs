@@ -210,7 +210,7 @@ namespace Intel.SCS.ACIWizard.ViewModel
 
                     System.Windows.Application.Current.Dispatcher.Invoke(new Action(() =>
                     {
-                        Intel.SCSUICommons.Controls.MessageBoxView.Error(Intel.SCS.ACIWizard.Properties.Resources.Error, x);
+                        Intel.SCSUICommons.Controls.MessageBoxView.Error(Intel.SCS.ACIWizard.Properties.Resources.Error, x, false);
                         mre.Set();
                     }));
 
@@ -277,7 +277,7 @@ namespace Intel.SCS.ACIWizard.ViewModel
                     MofUpdaterBase mofUpdater;
 
                     // Every version other than SCCM2007 uses the 2012 updater.
-                    if (_Data.ActionPerformer.SCCMProperties.Version != SCCMVersion.SCCM2007)
+                    if (_Data.ActionPerformer.SCCMProperties.Version != SCCM_Version.SCCM_2007)
                         mofUpdater = new MOFUpdater2012(_Data.ActionPerformer.SCSProperties,
                                                         _Data.ActionPerformer.SCCMProperties);
                     else

@@ -14,7 +14,7 @@ namespace SCCMConfig.Actions
         #endregion
 
         #region Implements IWorker
-        public bool DoWork(SCCMInstallationProperties pSCCMProps, CALLARELProperties pCALLARELProps)
+        public bool DoWork(SCCMInstallationProperties pSCCMProps, SCSProperties pCALLARELProps)
         {
             if (WorkerReportProgress != null)
                 WorkerReportProgress(this, new ProgressEventArgs(" - Updating CALLAREL MOF files extension ..."));
@@ -24,7 +24,7 @@ namespace SCCMConfig.Actions
 
         #region Private Functions
 
-        private MofUpdaterBase Create(SCCMInstallationProperties pSCCMProps, CALLARELProperties props)
+        private MofUpdaterBase Create(SCCMInstallationProperties pSCCMProps, SCSProperties props)
         {
             switch (pSCCMProps.Version)
             {

@@ -9,7 +9,7 @@ namespace SCCMConfig.Actions
 {
     public class WQLActions2007 : WQLActionsBase
     {
-        public WQLActions2007(SCCMInstallationProperties pSCCMProps, CALLARELProperties pCALLARELProps) : base(pSCCMProps, pCALLARELProps) { }
+        public WQLActions2007(SCCMInstallationProperties pSCCMProps, SCSProperties pCALLARELProps) : base(pSCCMProps, pCALLARELProps) { }
         public override void Execute()
         { 
             base.Execute();

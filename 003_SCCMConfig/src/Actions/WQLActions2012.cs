@@ -9,7 +9,7 @@ namespace SCCMConfig.Actions
 {
     public class WQLActions2012 : WQLActionsBase
     {
-        public WQLActions2012(SCCMInstallationProperties pSCCMProps, CALLARELProperties pCALLARELProps) : base(pSCCMProps, pCALLARELProps) { }
+        public WQLActions2012(SCCMInstallationProperties pSCCMProps, SCSProperties pCALLARELProps) : base(pSCCMProps, pCALLARELProps) { }
 
         public override void Execute()
         { 

@@ -503,7 +503,7 @@ namespace SCCMConfig.Actions
                 List<string> runningCollections = new List<string>();
 
 
-                if (command.Solution == SCCMSolution.Application && command.CommandType == ACICommand.Install)
+                if (command.Solution == ACISolutions.Application && command.CommandType == ACICommand.Install)
                 {
                     runningCollections.Add("SMS00001");
                 }

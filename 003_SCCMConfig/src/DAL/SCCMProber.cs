@@ -114,10 +114,10 @@ namespace SCCMConfig.DAL
                     // the expected structure of key path: "SOFTWARE\\Microsoft\\SMS\\Components\\SMS_SITE_COMPONENT_MANAGER\\Component Servers\\SERVER_NAME.DOMAIN_NAME"
                     string serverKeyPath = Path.Combine(_SCCM_Reg_ComponentServers, serverKey);
                     RegistryKey regServer = Registry.LocalMachine.OpenSubKey(serverKeyPath, false);
-                    if (!regServer.GetSubKeyNames().Contains("Components")) return false;
+                    if (!regServer.GetSubKeyNames().Contains("Components", StringComparer.OrdinalIgnoreCase)) return false;
                     string[] regTempSubKeys = regServer.OpenSubKey("Components", false).GetSubKeyNames();
-                    return SCCMcomponentsAll.All(y => regTempSubKeys.Contains(y)) &&
-                           SCCMcomponentsAny.Any(y => regTempSubKeys.Contains(y));
+                    return SCCMcomponentsAll.All(y => regTempSubKeys.Contains(y, StringComparer.OrdinalIgnoreCase)) &&
+                           SCCMcomponentsAny.Any(y => regTempSubKeys.Contains(y, StringComparer.OrdinalIgnoreCase));
                 };
 
                 RegistryKey regInstallation = regComponentServers.GetSubKeyNames()

@@ -343,6 +343,8 @@ namespace SCCMConfig.Domain
 
         public virtual void ReadXml(XmlReader reader)
         {
+            if (reader.GetAttribute("Task") != null)
+                Task = (FeatureTask)Enum.Parse(typeof(FeatureTask), reader.GetAttribute("Task"));
             FeatureName = reader.GetAttribute("Name");
             PathToSourceFiles = reader.GetAttribute("Path");
             reader.ReadStartElement();

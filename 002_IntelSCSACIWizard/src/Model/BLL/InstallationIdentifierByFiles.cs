@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using Intel.SCS.ACIWizard.Model.BLL.Features;
 using System.Windows;
-using SCCMConfig.Plugins;
 using SCCMConfig.Actions;
 using Intel.SCS.WizardUX.Model;
 using Intel.SCS.ACIWizard.Model.DAL;

@@ -13,10 +13,8 @@ using System.Linq;
 using System.Linq.Expressions;
 
 using SCCMConfig.Domain;
-using SCCMConfig.EventLogger;
 using SCCMConfig.Actions.MofUpdater;
 
-using AdminUI.WqlQueryEngine;
 using Microsoft.ConfigurationManagement.ManagementProvider;
 using Microsoft.ConfigurationManagement.ManagementProvider.WqlQueryEngine;
 

@@ -76,7 +76,7 @@ namespace SCCMConfig.Actions.MofUpdater
 			string _currentSMS_ClassID = "";
 			System.Collections.Generic.List<SCSWMI.WMI_SCCM_Server_DAL.SccmHInvClassProperty> _currentProperties = new System.Collections.Generic.List<SCSWMI.WMI_SCCM_Server_DAL.SccmHInvClassProperty>();
 
-			foreach (var s in strFile.Split(System.Environment.NewLine))
+			foreach (var s in strFile.Split(new string[] { System.Environment.NewLine }, System.StringSplitOptions.None))
 			{
 				// Matching uses the lowercased copy, while names are cut from the original s so
 				// their case is kept.
@@ -87,7 +87,7 @@ namespace SCCMConfig.Actions.MofUpdater
 				if (!string.IsNullOrEmpty(line) && !line.StartsWith("//"))
 				{
 					// get current namespace
-					if (line.StartsWith("#pragma namespace")) { _currentNamespace = s.Split("#pragma namespace")[1].Replace("(\"", "").Replace("\")", "").Trim(); }
+					if (line.StartsWith("#pragma namespace")) { _currentNamespace = s.Split(new string[] { "#pragma namespace" }, System.StringSplitOptions.None)[1].Replace("(\"", "").Replace("\")", "").Trim(); }
 
 					if (line.StartsWith("["))
 					{
@@ -117,7 +117,7 @@ namespace SCCMConfig.Actions.MofUpdater
 						{
 							// Before a class starts, the "[" line must contain SMS_Class_ID("…").
 							// The ID is the text up to the next quote.
-							_currentSMS_ClassID = s.Split("SMS_Class_ID(\"")[1].Split("\"")[0].Trim();
+							_currentSMS_ClassID = s.Split(new string[] { "SMS_Class_ID(\"" }, System.StringSplitOptions.None)[1].Split(new string[] { "\"" }, System.StringSplitOptions.None)[0].Trim();
 						}
 					}
 
@@ -127,10 +127,10 @@ namespace SCCMConfig.Actions.MofUpdater
 						hasStartedClass = true;
 						// "Class Foo : SMS_Class_Template" yields " Foo : SMS_", which the colon
 						// split trims to "Foo".
-						_currentClassName = s.Split("Class")[1];
+						_currentClassName = s.Split(new string[] { "Class" }, System.StringSplitOptions.None)[1];
 
 						// cut off the class' inheritance 
-						if (_currentClassName.Contains(":")) { _currentClassName = _currentClassName.Split(":")[0].Trim(); }
+						if (_currentClassName.Contains(":")) { _currentClassName = _currentClassName.Split(new string[] { ":" }, System.StringSplitOptions.None)[0].Trim(); }
 					}
 
 					// get class end

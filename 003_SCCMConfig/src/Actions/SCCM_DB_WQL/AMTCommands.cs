@@ -496,6 +496,8 @@ namespace SCCMConfig.Actions.SCCM_DB_WQL
             return null;
         }
 
+        public SCCMCommand Install(bool remote) { throw new System.NotSupportedException(); }
+
         public List<string> AvailableCommands()
         {
             return new List<string>() { "CONFIGURE", "DISCOVER", "MAINTENANCE", "UNCONFIGURE", "GENERIC" };

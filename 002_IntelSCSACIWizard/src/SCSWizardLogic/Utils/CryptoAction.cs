@@ -1,0 +1,8 @@
+namespace SCSWizardLogic.Utils
+{
+		 public enum CryptoAction
+		 {
+			ActionEncrypt,
+			ActionDecrypt
+		 }
+}

@@ -417,11 +417,6 @@ namespace System.Management
             _Owner = owner;
         }
 
-        public int Count
-        {
-            get { return _Owner._Properties.Count; }
-        }
-
         public PropertyData this[string propertyName]
         {
             get

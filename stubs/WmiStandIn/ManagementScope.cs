@@ -9,10 +9,6 @@ namespace System.Management
 
     public class ManagementScope
     {
-        public ManagementScope() : this(@"root\cimv2")
-        {
-        }
-
         public ManagementScope(string path) : this(path, null)
         {
         }
@@ -27,15 +23,12 @@ namespace System.Management
 
         public ConnectionOptions Options { get; set; }
 
-        public bool IsConnected { get; private set; }
-
         public void Connect()
         {
             lock (WmiStore.Sync)
             {
                 WmiStore.Namespace(this, false);
             }
-            IsConnected = true;
         }
     }
 
@@ -43,10 +36,6 @@ namespace System.Management
     {
         internal readonly List<KeyValuePair<string, object>> Keys = new List<KeyValuePair<string, object>>();
         private static readonly char[] _RelativeMarks = { '.', '=', '"', '\'' };
-
-        public ManagementPath() : this("")
-        {
-        }
 
         // [\\server\]namespace[:Class[.Key=value,...]], or a relative path Class[.Key=value,...]
         public ManagementPath(string path)
@@ -146,8 +135,6 @@ namespace System.Management
     public class ConnectionOptions
     {
         public string Username { get; set; }
-
-        public string Password { get; set; }
 
         public SecureString SecurePassword { get; set; }
     }

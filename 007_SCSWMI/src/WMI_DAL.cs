@@ -21,7 +21,6 @@ namespace SCSWMI
             _Password = pPassword;
         }
 
-        // Connects to \\<address>\root\<namespace>; a namespace that starts with root is taken as it is.
         public ManagementScope Connect(string pNamespace)
         {
             ConnectionOptions options = new ConnectionOptions();

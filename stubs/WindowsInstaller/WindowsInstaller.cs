@@ -82,7 +82,7 @@ namespace WindowsInstaller
             List<string[]> table = _database.Export(_query.Groups[2].Value);
             int select = Array.IndexOf(table[0], _query.Groups[1].Value);
             int where = Array.IndexOf(table[0], _query.Groups[3].Value);
-            if (select < 0 || where < 0 || Params == null)
+            if (select < 0 || where < 0)
                 throw new COMException("Execute,Params");
             _results = new Queue<string>(table.Skip(3).Where(r => r[where] == Params.get_StringData(1)).Select(r => r[select]));
         }

@@ -22,29 +22,24 @@ namespace System.Management
 
         public object this[string propertyName]
         {
-            get { return GetPropertyValue(propertyName); }
-            set { SetPropertyValue(propertyName, value); }
-        }
-
-        public object GetPropertyValue(string propertyName)
-        {
-            PropertyData property = Find(propertyName);
-            return property != null ? property.Value : SystemValue(propertyName) ?? Properties[propertyName].Value;
-        }
-
-        public void SetPropertyValue(string propertyName, object propertyValue)
-        {
-            if (string.Equals(propertyName, "__CLASS", StringComparison.OrdinalIgnoreCase))
+            get
             {
-                _ClassName = (string)propertyValue;
-                return;
+                return Value(propertyName) ?? Properties[propertyName].Value;
             }
-            PropertyData property = Find(propertyName);
-            if (property == null)
+            set
             {
-                _Properties.Add(property = new PropertyData(propertyName, null, null));
+                if (string.Equals(propertyName, "__CLASS", StringComparison.OrdinalIgnoreCase))
+                {
+                    _ClassName = (string)value;
+                    return;
+                }
+                PropertyData property = Find(propertyName);
+                if (property == null)
+                {
+                    _Properties.Add(property = new PropertyData(propertyName, null));
+                }
+                property.Value = value;
             }
-            property.Value = propertyValue;
         }
 
         internal PropertyData Find(string name)
@@ -56,12 +51,7 @@ namespace System.Management
         internal object Value(string name)
         {
             PropertyData property = Find(name);
-            return property != null ? property.Value : SystemValue(name);
-        }
-
-        internal virtual object SystemValue(string name)
-        {
-            return string.Equals(name, "__CLASS", StringComparison.OrdinalIgnoreCase) ? _ClassName : null;
+            return property != null ? property.Value : string.Equals(name, "__CLASS", StringComparison.OrdinalIgnoreCase) ? _ClassName : null;
         }
     }
 
@@ -95,44 +85,7 @@ namespace System.Management
             }
         }
 
-        public ManagementScope Scope { get; set; }
-
-        public ManagementPath Path
-        {
-            get
-            {
-                string server = Scope.Path.Server ?? ".";
-                return new ManagementPath(@"\\" + server + @"\" + Scope.Path.NamespacePath + ":" + RelativePath);
-            }
-        }
-
-        internal virtual string RelativePath
-        {
-            get
-            {
-                List<PropertyData> keys = _Properties.Where(p => p.IsKey && p.Value != null).ToList();
-                if (keys.Count == 0)
-                {
-                    return _Path.ClassName == _ClassName ? _Path.RelativePath : _ClassName;
-                }
-                var path = new ManagementPath(_ClassName);
-                path.Keys.AddRange(keys.Select(k => new KeyValuePair<string, object>(k.Name, k.Value)));
-                return path.RelativePath;
-            }
-        }
-
-        internal override object SystemValue(string name)
-        {
-            switch (name.ToUpperInvariant())
-            {
-                case "__RELPATH":
-                    return RelativePath;
-                case "__PATH":
-                    return Path.Path;
-                default:
-                    return base.SystemValue(name);
-            }
-        }
+        internal ManagementScope Scope { get; private set; }
 
         // The stored instance this object stands for: the one it came from, else the one its path's keys name,
         // else the one with its own key values.
@@ -165,7 +118,7 @@ namespace System.Management
             }
         }
 
-        public virtual ManagementPath Put()
+        public virtual void Put()
         {
             lock (WmiStore.Sync)
             {
@@ -185,7 +138,6 @@ namespace System.Management
                 }
                 Fill(c, record);
             }
-            return Path;
         }
 
         public virtual void Delete()
@@ -203,56 +155,19 @@ namespace System.Management
             }
         }
 
-        private WmiMethod Method(string methodName)
-        {
-            WmiMethod method;
-            lock (WmiStore.Sync)
-            {
-                if (!WmiStore.Class(Scope, _ClassName).Methods.TryGetValue(methodName, out method))
-                {
-                    throw new ManagementException(ManagementStatus.InvalidMethod);
-                }
-            }
-            return method;
-        }
-
-        public ManagementBaseObject GetMethodParameters(string methodName)
-        {
-            var parameters = new ManagementBaseObject("__PARAMETERS");
-            foreach (string name in Method(methodName).Parameters)
-            {
-                parameters._Properties.Add(new PropertyData(name, null, null));
-            }
-            return parameters;
-        }
-
-        public ManagementBaseObject InvokeMethod(string methodName, ManagementBaseObject inParameters, InvokeMethodOptions options)
-        {
-            WmiMethod method = Method(methodName);
-            var outParameters = new ManagementBaseObject("__PARAMETERS");
-            method.Handler(this, inParameters ?? new ManagementBaseObject("__PARAMETERS"), outParameters);
-            if (outParameters.Find("ReturnValue") == null)
-            {
-                outParameters["ReturnValue"] = 0u;
-            }
-            return outParameters;
-        }
-
+        // The store defines no methods, so every call fails as one to a method the class lacks.
         public object InvokeMethod(string methodName, object[] args)
         {
-            ManagementBaseObject inParameters = GetMethodParameters(methodName);
-            for (int i = 0; args != null && i < args.Length && i < inParameters._Properties.Count; i++)
+            lock (WmiStore.Sync)
             {
-                inParameters._Properties[i].Value = args[i];
+                WmiStore.Class(Scope, _ClassName);
             }
-            return InvokeMethod(methodName, inParameters, null)["ReturnValue"];
+            throw new ManagementException(ManagementStatus.InvalidMethod);
         }
     }
 
     public class ManagementClass : ManagementObject
     {
-        private Dictionary<string, WmiMethod> _Methods = new Dictionary<string, WmiMethod>(StringComparer.OrdinalIgnoreCase);
-
         public ManagementClass(ManagementScope scope, ManagementPath path, ObjectGetOptions options) : base(scope, path, options)
         {
             lock (WmiStore.Sync)
@@ -260,25 +175,14 @@ namespace System.Management
                 WmiClass c = WmiStore.TryClass(scope, path.ClassName);
                 if (c != null)
                 {
-                    Fill(c);
+                    Fill(c, null);
                 }
             }
         }
 
         internal ManagementClass(ManagementScope scope, WmiClass c) : base(scope, new ManagementPath(c.Name), null)
         {
-            Fill(c);
-        }
-
-        private void Fill(WmiClass c)
-        {
             Fill(c, null);
-            _Methods = new Dictionary<string, WmiMethod>(c.Methods, StringComparer.OrdinalIgnoreCase);
-        }
-
-        internal override string RelativePath
-        {
-            get { return _ClassName; }
         }
 
         public ManagementObject CreateInstance()
@@ -292,20 +196,15 @@ namespace System.Management
             }
         }
 
-        public void SetMethodHandler(string methodName, Action<ManagementObject, ManagementBaseObject, ManagementBaseObject> handler, params string[] parameterNames)
-        {
-            _Methods[methodName] = new WmiMethod { Handler = handler, Parameters = parameterNames };
-        }
-
         public override void Get()
         {
             lock (WmiStore.Sync)
             {
-                Fill(WmiStore.Class(Scope, _ClassName));
+                Fill(WmiStore.Class(Scope, _ClassName), null);
             }
         }
 
-        public override ManagementPath Put()
+        public override void Put()
         {
             lock (WmiStore.Sync)
             {
@@ -316,9 +215,7 @@ namespace System.Management
                     classes[_ClassName] = c = new WmiClass { Name = _ClassName };
                 }
                 c.Properties = _Properties.Select(p => p.Definition()).ToList();
-                c.Methods = new Dictionary<string, WmiMethod>(_Methods, StringComparer.OrdinalIgnoreCase);
             }
-            return Path;
         }
 
         public override void Delete()
@@ -333,13 +230,11 @@ namespace System.Management
     public class PropertyData
     {
         private readonly CimType? _Type;
-        private readonly bool? _IsArray;
 
-        internal PropertyData(string name, CimType? type, bool? isArray)
+        internal PropertyData(string name, CimType? type)
         {
             Name = name;
             _Type = type;
-            _IsArray = isArray;
             Qualifiers = new QualifierDataCollection();
         }
 
@@ -352,11 +247,6 @@ namespace System.Management
             get { return _Type ?? TypeOf(Value); }
         }
 
-        public bool IsArray
-        {
-            get { return _IsArray ?? (Value is Array); }
-        }
-
         public QualifierDataCollection Qualifiers { get; private set; }
 
         internal bool IsKey
@@ -367,7 +257,7 @@ namespace System.Management
         // The class's definition of this property: its name, type and qualifiers, without a value.
         internal PropertyData Definition()
         {
-            var definition = new PropertyData(Name, Type, IsArray);
+            var definition = new PropertyData(Name, Type);
             definition.Qualifiers.CopyFrom(Qualifiers);
             return definition;
         }
@@ -433,7 +323,7 @@ namespace System.Management
         public void Add(string propertyName, CimType propertyType, bool isArray)
         {
             _Owner._Properties.RemoveAll(p => string.Equals(p.Name, propertyName, StringComparison.OrdinalIgnoreCase));
-            _Owner._Properties.Add(new PropertyData(propertyName, propertyType, isArray));
+            _Owner._Properties.Add(new PropertyData(propertyName, propertyType));
         }
 
         public IEnumerator GetEnumerator()

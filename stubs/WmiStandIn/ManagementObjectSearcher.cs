@@ -17,7 +17,7 @@ namespace System.Management
             QueryString = query;
         }
 
-        public string QueryString { get; set; }
+        internal string QueryString { get; private set; }
     }
 
     public class ManagementObjectSearcher
@@ -29,11 +29,11 @@ namespace System.Management
             Options = new EnumerationOptions();
         }
 
-        public ManagementScope Scope { get; set; }
+        private ManagementScope Scope { get; set; }
 
-        public ObjectQuery Query { get; set; }
+        private ObjectQuery Query { get; set; }
 
-        public EnumerationOptions Options { get; set; }
+        public EnumerationOptions Options { get; private set; }
 
         public ManagementObjectCollection Get()
         {
@@ -47,7 +47,7 @@ namespace System.Management
         }
     }
 
-    public class ManagementObjectCollection : IEnumerable, IDisposable
+    public class ManagementObjectCollection : IEnumerable
     {
         private readonly Func<List<ManagementBaseObject>> _Run;
         private List<ManagementBaseObject> _Results;
@@ -77,11 +77,7 @@ namespace System.Management
             return GetEnumerator();
         }
 
-        public void Dispose()
-        {
-        }
-
-        public class ManagementObjectEnumerator : IEnumerator, IDisposable
+        public class ManagementObjectEnumerator : IEnumerator
         {
             private readonly List<ManagementBaseObject> _Items;
             private int _Index = -1;
@@ -109,10 +105,6 @@ namespace System.Management
             public void Reset()
             {
                 _Index = -1;
-            }
-
-            public void Dispose()
-            {
             }
         }
     }

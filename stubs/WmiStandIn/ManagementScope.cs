@@ -3,7 +3,6 @@ namespace System.Management
 {
     using System.Collections.Generic;
     using System.Globalization;
-    using System.Linq;
     using System.Security;
     using System.Text;
 
@@ -16,12 +15,9 @@ namespace System.Management
         public ManagementScope(string path, ConnectionOptions options)
         {
             Path = new ManagementPath(path.Contains(":") ? path : path + ":");
-            Options = options ?? new ConnectionOptions();
         }
 
-        public ManagementPath Path { get; set; }
-
-        public ConnectionOptions Options { get; set; }
+        public ManagementPath Path { get; private set; }
 
         public void Connect()
         {
@@ -106,30 +102,6 @@ namespace System.Management
         public string NamespacePath { get; private set; }
 
         public string ClassName { get; private set; }
-
-        public string RelativePath
-        {
-            get
-            {
-                return Keys.Count == 0 ? ClassName : ClassName + "." + string.Join(",", Keys.Select(k => k.Key + "=" + (k.Value is string
-                    ? "\"" + ((string)k.Value).Replace("\\", "\\\\").Replace("\"", "\\\"") + "\""
-                    : Convert.ToString(k.Value, CultureInfo.InvariantCulture))));
-            }
-        }
-
-        public string Path
-        {
-            get
-            {
-                string ns = NamespacePath == "" ? "" : (Server == null ? "" : @"\\" + Server + @"\") + NamespacePath;
-                return ns == "" ? RelativePath : RelativePath == "" ? ns : ns + ":" + RelativePath;
-            }
-        }
-
-        public override string ToString()
-        {
-            return Path;
-        }
     }
 
     public class ConnectionOptions
@@ -143,10 +115,6 @@ namespace System.Management
     {
     }
 
-    public class InvokeMethodOptions
-    {
-    }
-
     public class EnumerationOptions
     {
         public TimeSpan Timeout { get; set; }
@@ -154,7 +122,6 @@ namespace System.Management
 
     public enum ManagementStatus
     {
-        Failed = unchecked((int)0x80041001),
         NotFound = unchecked((int)0x80041002),
         InvalidParameter = unchecked((int)0x80041008),
         InvalidNamespace = unchecked((int)0x8004100E),
@@ -165,17 +132,9 @@ namespace System.Management
 
     public class ManagementException : SystemException
     {
-        public ManagementException(string message) : base(message)
-        {
-            ErrorCode = ManagementStatus.Failed;
-        }
-
         internal ManagementException(ManagementStatus status) : base(status.ToString())
         {
-            ErrorCode = status;
         }
-
-        public ManagementStatus ErrorCode { get; private set; }
     }
 
     public enum CimType
@@ -195,7 +154,6 @@ namespace System.Management
         SInt64 = 20,
         UInt64 = 21,
         DateTime = 101,
-        Reference = 102,
         Char16 = 103,
     }
 }

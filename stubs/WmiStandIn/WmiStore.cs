@@ -15,11 +15,6 @@
 // A property set on an instance that its class does not declare joins the class on Put, typed from its value.
 // Putting an instance whose keys match a stored one replaces that one. ManagementClass.Delete() removes the
 // class with its instances; a host left with no class no longer exists.
-//
-// Methods: cls.SetMethodHandler(name, handler, parameterNames), then cls.Put(). InvokeMethod on the class or
-// on one of its instances runs handler(target, inParameters, outParameters): target is the object invoked on,
-// inParameters holds the arguments (positional ones take parameterNames in order), the handler sets the out
-// parameters (ReturnValue is 0 unless it sets one) and throws ManagementException to fail the call.
 namespace System.Management
 {
     using System.Collections.Generic;
@@ -31,13 +26,6 @@ namespace System.Management
         internal string Name;
         internal List<PropertyData> Properties = new List<PropertyData>();
         internal readonly List<Dictionary<string, object>> Instances = new List<Dictionary<string, object>>();
-        internal Dictionary<string, WmiMethod> Methods = new Dictionary<string, WmiMethod>(StringComparer.OrdinalIgnoreCase);
-    }
-
-    internal sealed class WmiMethod
-    {
-        internal string[] Parameters;
-        internal Action<ManagementObject, ManagementBaseObject, ManagementBaseObject> Handler;
     }
 
     internal static class WmiStore

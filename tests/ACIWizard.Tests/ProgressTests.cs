@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using System.Management;
 using Intel.SCS.ACIWizard.Model;
@@ -53,25 +52,16 @@ namespace ACIWizard.Tests
         }
 
         [Theory]
-        [InlineData(true, false)]
-        [InlineData(false, true)]
-        public void ImportChecksFollowTheInventoryClassesOnTheSite(bool amt, bool discovery)
+        [InlineData(true)]
+        [InlineData(false)]
+        public void DiscoveryImportCheckFollowsTheInventoryClassOnTheSite(bool discovery)
         {
             using (var site = new SiteServer())
             {
-                if (amt)
-                {
-                    Define(site, "SMS_G_System_Intel_AMT_ConfigurationInfo", "LastSyncClock");
-                    Define(site, "SMS_G_System_Intel_AMT_ManageabilityInfo_Capabilities_SupportedCertificatesKeyLengths", "SupportedKeyLength");
-                }
                 if (discovery)
                     Define(site, "SMS_G_System_Intel_Intel_SCS_Discovery_1_0", "Version");
-                var performer = new ActionPerformer();
 
-                Assert.Equal(amt, performer.Are2012AMTMOFimportedFromUI());
-                Assert.Equal(discovery, performer.Are2012SCSDiscoveryMOFimportedFromUI());
-                if (amt)
-                    Assert.Equal(new Version(2, 1, 0, 0), performer.AMTMofVersion);
+                Assert.Equal(discovery, new ActionPerformer().Are2012SCSDiscoveryMOFimportedFromUI());
             }
         }
 

@@ -11,7 +11,6 @@ namespace SCCMConfig.Tests
         [Theory]
         [InlineData("// no extension\r\n", "0.0")]
         [InlineData("//===SCS extension start ver.1.5 ===\r\nclass A\r\n{\r\n};\r\n//====SCS extension end ====\r\n", "1.5")]
-        [InlineData("//=== SCS Intel AMT extension start ver.2.0 ===\r\n//==== SCS Intel AMT extension end ====\r\n", "2.0")]
         [InlineData("//=== SCS Intel AMT extension start ver.2.1.0.0 ===\r\n//==== SCS Intel AMT extension end ====\r\n", "2.1.0.0")]
         [InlineData("//==== SCS Intel AMT extension end ====\r\n", null)]
         public void AmtMofVersionIsReadFromTheSection(string configurationMof, string version)

@@ -15,14 +15,11 @@ namespace SCCMConfig.Actions
         event EventHandler<ProgressEventArgs> ReportActionsProgress;
 
         bool BrokenQueries { get; set; }
-        Version AMTMofVersion { get; set; }
-        Version DiscoveryMofVersion { get; set; }
-        SCSProperties SCSProperties { get; set; }
+        SCSProperties SCSProperties { get; }
         SCCMInstallationProperties SCCMProperties { get; }
 
         void Detect();
         bool DoWork();
-        bool IsACIinstalled();
         bool Are2012AMTMOFimportedFromUI();
         bool Are2012SCSDiscoveryMOFimportedFromUI();
     }

@@ -10,7 +10,7 @@ namespace SCCMConfig.Tests
     public class SettingsTests
     {
         [Fact]
-        public void FreezeThenThawKeepsFeaturesTasksAndRewrittenPaths()
+        public void FreezeThenThawPreservesFeaturesWithRewrittenPaths()
         {
             using (var site = new TempFolder())
             {
@@ -27,11 +27,11 @@ namespace SCCMConfig.Tests
 
                 var amt = thawed.Plugins.Single();
                 var amtFolder = Path.Combine(SiteServer.Packages, "Intel AMT Actions");
-                Assert.Equal(FeatureProperties.FeatureTask.Install, amt.Task);
+                Assert.Equal(FeatureProperties.FeatureTask.Preserve, amt.Task);
                 Assert.True(amt.IsInstalled && amt.InstalledWithRCSIntegration);
                 Assert.Equal(Path.Combine(amtFolder, "ACUConfig.exe"), amt.PathToSourceFiles);
                 Assert.Equal(Path.Combine(amtFolder, "profile.xml"), amt.ProfileName);
-                Assert.Equal(FeatureProperties.FeatureTask.Remove, thawed.PlatformDiscovery.Task);
+                Assert.Equal(FeatureProperties.FeatureTask.Preserve, thawed.PlatformDiscovery.Task);
                 Assert.False(thawed.PlatformDiscovery.IsInstalled);
                 Assert.Equal("", thawed.PlatformDiscovery.PathToSourceFiles);
                 Assert.Equal(new Version(2, 1, 0, 0), thawed.SettingVersion);

@@ -66,8 +66,8 @@ namespace Intel.SCS.ACIWizard.ViewModel
                 }
                 catch (Exception e)
                 {
-                    _Log.Error(e);
-                    AddToLog(e.Message);
+                    _Log.Error(e.InnerException ?? e);
+                    AddToLog((e.InnerException ?? e).Message);
                 }
                 Status = product.SuccessfullyInstalled ? Resources.FinishTitleSucceeded : Resources.FinishTitleFailed;
                 ExecutionDone = CanClose = true;

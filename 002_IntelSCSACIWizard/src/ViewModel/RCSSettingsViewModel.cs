@@ -174,6 +174,9 @@ namespace Intel.SCS.ACIWizard.ViewModel
                     removed = true;
                 }
             }
+            foreach (SCCMConfig.Domain.FeatureProperties props in _Data.ActionPerformer.SCSProperties.AllFeatureProperties)
+                if (props.FeatureName != SCCMConfig.Domain.FeatureProperties.AMTPluginName)
+                    props.RCSIntegration = false;
             return removed;
         }
     }

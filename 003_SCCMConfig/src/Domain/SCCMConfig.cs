@@ -343,8 +343,6 @@ namespace SCCMConfig.Domain
 
         public virtual void ReadXml(XmlReader reader)
         {
-            if (reader.GetAttribute("Task") != null)
-                Task = (FeatureTask)Enum.Parse(typeof(FeatureTask), reader.GetAttribute("Task"));
             FeatureName = reader.GetAttribute("Name");
             PathToSourceFiles = reader.GetAttribute("Path");
             reader.ReadStartElement();

@@ -30,7 +30,7 @@ namespace Intel.SCS.WizardUX
 
                 var resourceName = string.Format("Intel.SCS.WizardUX.Resources.{0}", name);
 
-                var stream = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream(resourceName);
+                using var stream = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream(resourceName);
 
                 if (stream == null)
                 {

@@ -29,13 +29,14 @@ namespace Intel.SCS.ACIWizard
         {
 
             string path = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
+            string configFile = Path.Combine(path, _configFileName);
             
-            if (File.Exists(_configFileName))
-                File.Delete(_configFileName);
+            if (File.Exists(configFile))
+                File.Delete(configFile);
 
             SCCMConfig.DAL.ResourceExtractor.ExtractFile(_configFileName, path, "Intel.SCS.ACIWizard", System.Reflection.Assembly.GetExecutingAssembly());
             
-            log4net.Config.XmlConfigurator.ConfigureAndWatch(new FileInfo(_configFileName));
+            log4net.Config.XmlConfigurator.ConfigureAndWatch(new FileInfo(configFile));
 
             var _Log = LogManager.GetLogger(typeof(Program));
 
@@ -75,12 +76,13 @@ namespace Intel.SCS.ACIWizard
             {
                 string dllname = y.Name.Split(new char[] { ',' })[0] + ".dll";
 
-                if (Assemblies.ContainsKey(dllname))
-                    return Assemblies[dllname];
+                lock (toLock)
+                    if (Assemblies.ContainsKey(dllname))
+                        return Assemblies[dllname];
 
 
 
-                Stream stm = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream(
+                using Stream stm = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream(
                     string.Format("Intel.SCS.ACIWizard.Resources.{0}", dllname));
 
                 if (stm == null)
@@ -93,9 +95,9 @@ namespace Intel.SCS.ACIWizard
                 {
                     if (!Assemblies.ContainsKey(dllname))
                         Assemblies.Add(dllname, Assembly.Load(data));
-                }
 
-                return Assemblies[dllname];
+                    return Assemblies[dllname];
+                }
             };
         }
 

@@ -135,7 +135,7 @@ namespace RalleNix.Utils
                                                    string promptText,
                                                    bool confirm = false)
         {
-            Form form = new Form();
+            using Form form = new Form();
             Label label = new Label();
             TextBox textBox = new TextBox();
             TextBox textBoxConfirm = new TextBox();
@@ -191,6 +191,9 @@ namespace RalleNix.Utils
 
             if (dialogResult == DialogResult.Cancel)
                 return dialogResult;
+
+            if (!confirm && password.Length > 0 && !textBox.Modified)
+                return DialogResult.OK; // the placeholder was left as it was: keep the password
 
             password.Clear();
             if (confirm && textBoxConfirm.Text != textBox.Text)

@@ -25,7 +25,7 @@ namespace RalleNix.Utils
         /// <returns></returns>
         public static SecureString GenerateRandomStrongPassword(int len)
         {
-            RNGCryptoServiceProvider cryptoProvider = new RNGCryptoServiceProvider();
+            using RNGCryptoServiceProvider cryptoProvider = new RNGCryptoServiceProvider();
             SecureString password = new SecureString();
             byte[] bytes = new byte[len + CharsGroupSizes.Length * 2];
             RuntimeHelpers.ExecuteCodeWithGuaranteedCleanup((obj) =>
@@ -69,7 +69,7 @@ namespace RalleNix.Utils
         private static SecureString ComputeSHA256Hash(SecureString input, bool legacy)
         {
             SecureString computedHashStr= new SecureString();
-            SHA256 sha = new SHA256Cng();
+            using SHA256 sha = new SHA256Cng();
 
             int inLen = (legacy ? input.Length : input.Length * 2);
             // Assuming Unicode (UTF-16)
@@ -121,7 +121,7 @@ namespace RalleNix.Utils
                 unmanagedString = Marshal.SecureStringToGlobalAllocUnicode(input); // unmanagedString contains the password
                 Marshal.Copy(unmanagedString, inputBytes, 0, inputBytes.Length);
 
-                var RSAalg = new RSACryptoServiceProvider();
+                using var RSAalg = new RSACryptoServiceProvider();
                 RSAalg.ImportParameters(publicKey);
                 output = RSAalg.Encrypt(inputBytes, true);
             },

@@ -222,7 +222,7 @@ namespace SCSWMI
                 {
                     ex = e;
                 }
-                if (!codeExecuted && i > 0)
+                if (!codeExecuted && i > 0 && ex != null)
                 {
                     throw ex;
                 }
@@ -401,7 +401,7 @@ namespace SCSWMI
             ManagementObjectCollection moc = searcher.Get();
             
             ManagementObjectCollection.ManagementObjectEnumerator enumerator = moc.GetEnumerator();
-            ManagementBaseObject sccmClass = enumerator.Current ?? (enumerator.MoveNext()?enumerator.Current:null); //need to move next or we get null pointer
+            ManagementBaseObject sccmClass = enumerator.MoveNext()?enumerator.Current:null; //need to move next before reading Current
 
             if (sccmClass != null)
             {

@@ -89,7 +89,12 @@ namespace System.Management
 
             public ManagementBaseObject Current
             {
-                get { return _Index >= 0 && _Index < _Items.Count ? _Items[_Index] : null; }
+                get
+                {
+                    if (_Index < 0 || _Index >= _Items.Count)
+                        throw new InvalidOperationException();
+                    return _Items[_Index];
+                }
             }
 
             object IEnumerator.Current

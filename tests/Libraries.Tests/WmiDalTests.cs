@@ -90,6 +90,20 @@ namespace Libraries.Tests
             Assert.Throws<COMException>(() => new WMI_RCS_DAL("no-rcs-here").GetVersion());
         }
 
+        [Fact]
+        public void FindsAMachineByName()
+        {
+            Add(@"\\.\root\SMS", "SMS_ProviderLocation", "SiteCode", "ABC", "Machine", "SITESRV");
+            Add(@"\\.\root\SMS\Site_ABC", "SMS_R_System", "Name", "PC01", "ResourceID", 16777220, "NetbiosName", "PC01", "SMBIOSGUID", "G1",
+                "IPAddresses", new[] { "10.0.0.5" }, "IPSubnets", new[] { "10.0.0.0" }, "MACAddresses", new[] { "00:11:22:33:44:55" });
+            var dal = new WMI_SCCM_Server_DAL();
+
+            WMI_SCCM_Server_DAL.SccmSystem machine = dal.GetMachineFromSMS_R_System("pc01");
+            Assert.Equal("16777220", machine.ResourceID);
+            Assert.Equal("00:11:22:33:44:55", machine.MACAddress);
+            Assert.Null(dal.GetMachineFromSMS_R_System("PC02"));
+        }
+
         public void Dispose()
         {
             foreach (KeyValuePair<string, string> seeded in _Seeded)

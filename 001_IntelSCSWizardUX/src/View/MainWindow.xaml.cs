@@ -23,7 +23,7 @@ namespace Intel.SCS.WizardUX.View
             delegate(object sender, ResolveEventArgs pArgs)
             {
                 String thisExe = pArgs.Name.Split(',')[0] + ".dll";
-                System.IO.Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(String.Format("Intel.SCS.WizardUX.Resources.{0}", thisExe));
+                using System.IO.Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(String.Format("Intel.SCS.WizardUX.Resources.{0}", thisExe));
                 if (stream == null)
                 {
                     return null;

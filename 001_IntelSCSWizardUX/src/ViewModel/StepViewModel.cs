@@ -36,7 +36,7 @@ namespace Intel.SCS.WizardUX.ViewModel
       
         public bool ShowBack { get; protected set; }
         public bool ShowNext { get; protected set; }      
-        public string NextTooltipText { get { return _nextTooltipText; } set { _nextTooltipText = value; ; OnPropertyChanged("NextTooltipText"); } }
+        public string NextTooltipText { get { return _nextTooltipText; } set { _nextTooltipText = value; ; OnPropertyChanged("NextTooltipText", "ShowNextTooltip"); } }
         public Visibility ShowNextTooltip
         {
             get

@@ -73,7 +73,7 @@ namespace Intel.SCS.WizardUX.ViewModel
 
         public virtual bool CurrentIsFirst()
         {
-            return _Steps.Count == 0;
+            return _Steps.Count <= 1;
         }    
     }
 }

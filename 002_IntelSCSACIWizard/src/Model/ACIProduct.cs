@@ -169,6 +169,7 @@ namespace Intel.SCS.ACIWizard.Model
                     thisSettingsRegKey = Registry.LocalMachine.CreateSubKey(_addonRegistryKey);
 
                 thisSettingsRegKey.SetValue("Settings", cargo);
+                thisSettingsRegKey.Close();
             }
             catch (Exception)
             {
@@ -180,7 +181,7 @@ namespace Intel.SCS.ACIWizard.Model
         {
             try
             {
-                RegistryKey IntelLRK = Registry.LocalMachine.OpenSubKey(_intelRegistryKey, true);
+                using RegistryKey IntelLRK = Registry.LocalMachine.OpenSubKey(_intelRegistryKey, true);
                 //Not found? bye..
                 if (IntelLRK == null)
                     return;
@@ -190,7 +191,7 @@ namespace Intel.SCS.ACIWizard.Model
                     return;
 
                 //This would be the SCS key.
-                RegistryKey SCSRK = IntelLRK.OpenSubKey(_SCSRegistryKeyPortion, true);
+                using RegistryKey SCSRK = IntelLRK.OpenSubKey(_SCSRegistryKeyPortion, true);
 
                 //Something peculiar happened, otherwise the key must exist.
                 if (SCSRK == null)
@@ -210,7 +211,8 @@ namespace Intel.SCS.ACIWizard.Model
                 if (IntelLRK.GetSubKeyNames().Count() > 0)
                     return;
 
-                Registry.LocalMachine.OpenSubKey("SOFTWARE", true).DeleteSubKeyTree("Intel");
+                using (RegistryKey software = Registry.LocalMachine.OpenSubKey("SOFTWARE", true))
+                    software.DeleteSubKeyTree("Intel");
 
             }
             catch (Exception)

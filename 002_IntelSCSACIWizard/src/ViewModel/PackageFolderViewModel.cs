@@ -92,7 +92,7 @@ namespace Intel.SCS.ACIWizard.ViewModel
         }
         public void BrowseCommand(object o)
         {
-            FolderBrowserDialog folderBrowserDialog = new FolderBrowserDialog();
+            using FolderBrowserDialog folderBrowserDialog = new FolderBrowserDialog();
             folderBrowserDialog.SelectedPath = string.IsNullOrEmpty(WorkingFolder) ? Path.GetPathRoot(Environment.SystemDirectory) : WorkingFolder;
 
             System.Windows.Forms.IWin32Window win = HwndSource.FromHwnd(Process.GetCurrentProcess().MainWindowHandle).RootVisual as System.Windows.Forms.IWin32Window;

@@ -412,7 +412,7 @@ namespace Intel.SCS.ACIWizard.ViewModel
                     SCSEncryption.ReadTextFromEncryptedFile(PathToProfileFile, CurrentPassword);
                 }
                 else
-                if (!File.OpenText(PathToProfileFile).ReadToEnd().Contains("</Profile>"))
+                if (!File.ReadAllText(PathToProfileFile).Contains("</Profile>"))
                 {
                     throw new System.Security.Cryptography.CryptographicException();
                 }

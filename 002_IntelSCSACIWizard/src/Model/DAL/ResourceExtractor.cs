@@ -22,7 +22,8 @@ namespace Intel.SCS.ACIWizard.Model.DAL
                 throw new System.Exception(Intel.SCS.ACIWizard.Properties.Resources.Cannot_extract_embedded_resource__ + filename, ex);
             }
 
-            return SaveDLL(objBincopyExe, filename, destinationFolder);
+            using (objBincopyExe)
+                return SaveDLL(objBincopyExe, filename, destinationFolder);
 
         }
 

@@ -301,6 +301,11 @@ namespace Intel.SCSUICommons.Controls
                             break;
                     }
 
+                    // A balloon still pending is closed first, so its callback runs and its
+                    // handlers are removed before this one's are added.
+                    if (currentData != null)
+                        OnBalloonClosed(null, null);
+
                     currentData = new MessageData
                     {
                         Title = title,
@@ -422,17 +427,25 @@ namespace Intel.SCSUICommons.Controls
                     break;
             }
             
-            view.MessageIcon = BitmapToBitmapImage(si.ToBitmap());
+            using (var bitmap = si.ToBitmap())
+                view.MessageIcon = BitmapToBitmapImage(bitmap);
             
             foreach (var d in definitions)
                 view.ButtonDefinitions.Add(d);
             view.CanStopShowing = canStopShowing;
             if (canStopShowing && stopShowBinding != null)
                 view.StopShowingBinding = stopShowBinding;
+            var shutdownMode = System.Windows.Application.Current.ShutdownMode;
             System.Windows.Application.Current.ShutdownMode = System.Windows.ShutdownMode.OnExplicitShutdown;
-            view.ShowDialog();
+            try
+            {
+                view.ShowDialog();
+            }
+            finally
+            {
+                System.Windows.Application.Current.ShutdownMode = shutdownMode;
+            }
             var result = view.Result;
-            System.Windows.Application.Current.ShutdownMode = System.Windows.ShutdownMode.OnLastWindowClose;
             return result;
         }
 

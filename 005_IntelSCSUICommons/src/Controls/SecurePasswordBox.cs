@@ -53,7 +53,7 @@ namespace Intel.SCSUICommons.Controls
         /// UpdateSource, because the SecureString is edited in place rather than replaced.
         /// </summary>
         public static readonly DependencyProperty PasswordProperty = DependencyProperty.Register("Password", typeof(SecureString), typeof(SecurePasswordBox),
-            new FrameworkPropertyMetadata(new SecureString(), FrameworkPropertyMetadataOptions.BindsTwoWayByDefault)
+            new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault)
             {
                 PropertyChangedCallback = OnPasswordChanged,
                 DefaultUpdateSourceTrigger = UpdateSourceTrigger.Explicit
@@ -108,6 +108,15 @@ namespace Intel.SCSUICommons.Controls
                 new FrameworkPropertyMetadata() { DefaultValue = defaultFont, CoerceValueCallback = OnCoerceFont, AffectsRender = true });
         }
 
+        /// <summary>
+        /// Each box starts with its own empty password; a default value would be one instance
+        /// edited in place by every unbound box.
+        /// </summary>
+        public SecurePasswordBox()
+        {
+            SetCurrentValue(PasswordProperty, new SecureString());
+        }
+
         private static void OnPasswordChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             var box = d as SecurePasswordBox;
@@ -115,7 +124,9 @@ namespace Intel.SCSUICommons.Controls
             if (box != null && newValue != null)
             {
                 // One symbol per password character, so a three-character password shows three
-                // symbols; this assignment itself passes through OnCoerceText.
+                // symbols; this assignment itself passes through OnCoerceText, so the selection is
+                // dropped first and not replayed on the new password.
+                box.SelectionLength = 0;
                 box.Text = new String(box.PasswordSymbol, newValue.Length);
                 box.PasswordLength = newValue.Length;
             }
@@ -140,9 +151,10 @@ namespace Intel.SCSUICommons.Controls
 
             // Cancels every copy started from the box, so the clipboard never receives its
             // content.
+            DataObject.RemoveCopyingHandler(box, box.OnCancelCommand);
             DataObject.AddCopyingHandler(box, box.OnCancelCommand);
 
-            string originalString = originalValue as string;
+            string originalString = originalValue as string ?? String.Empty;
             // Despite its name this is the length of the incoming text, which becomes
             // PasswordLength; passwordLength is the password length before the edit.
             int oldLength = originalString.Length;
@@ -173,15 +185,18 @@ namespace Intel.SCSUICommons.Controls
                     if (passwordLength != oldLength)
                         box.PasswordLength = oldLength;
 
-                    return originalValue;
+                    return originalString;
                 }
 
                 // Any surplus left after removing the selection is deleted at the current caret
-                // index, one character at a time, until the lengths match.
+                // index, or at the end when the caret is at or past it, one character at a time,
+                // until the lengths match.
                 while (box.Password.Length > originalString.Length)
                     //SecureString is longer than Text, so we remove chars at caret's position
                     if (box.Password.Length > box.CaretIndex)
                         box.Password.RemoveAt(box.CaretIndex);
+                    else
+                        box.Password.RemoveAt(box.Password.Length - 1);
 
                 //SecureString is shorter than Text, so we insert chars
                 int insertLength = originalString.Length - box.Password.Length;

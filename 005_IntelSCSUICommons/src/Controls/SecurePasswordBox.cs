@@ -124,9 +124,9 @@ namespace Intel.SCSUICommons.Controls
             if (box != null && newValue != null)
             {
                 // One symbol per password character, so a three-character password shows three
-                // symbols; this assignment itself passes through OnCoerceText, so the selection is
-                // dropped first and not replayed on the new password.
-                box.SelectionLength = 0;
+                // symbols; this assignment itself passes through OnCoerceText, so the recorded
+                // selection is dropped first and not replayed on the new password.
+                box.selectionLength = 0;
                 box.Text = new String(box.PasswordSymbol, newValue.Length);
                 box.PasswordLength = newValue.Length;
             }
@@ -185,7 +185,7 @@ namespace Intel.SCSUICommons.Controls
                     if (passwordLength != oldLength)
                         box.PasswordLength = oldLength;
 
-                    return originalString;
+                    return originalValue;
                 }
 
                 // Any surplus left after removing the selection is deleted at the current caret

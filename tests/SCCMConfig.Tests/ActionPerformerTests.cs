@@ -6,6 +6,7 @@ using System.Management;
 using System.Reflection;
 using RalleNix.Utils;
 using SCCMConfig.Actions;
+using SCCMConfig.Actions.Batch_Files;
 using SCCMConfig.Domain;
 using SCSWMI;
 using Xunit;
@@ -83,6 +84,9 @@ namespace SCCMConfig.Tests
                 Assert.True(File.Exists(Path.Combine(SiteServer.Packages, "Platform Discovery", "DiscoverAll.bat")));
                 Assert.True(File.Exists(Path.Combine(SiteServer.Packages, "Intel SSD Pro Series Installation", "ssd.msi")));
                 Assert.Contains("-Value '<profile/>'", File.ReadAllText(Path.Combine(SiteServer.Packages, "Intel SSD Pro Series Actions", "SCS-Configure.ps1")));
+                scs.Plugins[1].Task = FeatureProperties.FeatureTask.Upgrade;
+                Assert.True(new FileActionsWorker().DoWork(performer.SCCMProperties, scs));
+                Assert.True(File.Exists(Path.Combine(SiteServer.Packages, "Intel SSD Pro Series Installation", "ssd.msi")));
 
                 Assert.Equal(new[] { "Intel AMT: Actions", "Intel SCS: Platform Discovery", "Intel SSD Pro Series: Actions", "Intel SSD Pro Series: Installation" }, Names(site, "SMS_Package"));
                 var sequence = Single(site, "select * from SMS_TaskSequencePackage where Name='Intel AMT: Configuration'");
@@ -105,6 +109,41 @@ namespace SCCMConfig.Tests
                 Assert.Empty(Directory.GetDirectories(SiteServer.Packages));
                 Assert.Empty(Names(site, "SMS_Package").Concat(Names(site, "SMS_TaskSequencePackage")).Concat(Names(site, "SMS_Advertisement", "AdvertisementName")));
                 Assert.Equal(new[] { "All Systems" }, Names(site, "SMS_Collection"));
+            }
+        }
+
+        [Fact]
+        public void HardwareInventoryCollectionQueriesEachClientAloneAndReportsAreDeletedByTheirIDs()
+        {
+            using (var site = new SiteServer())
+            {
+                var performer = new ActionPerformer();
+                performer.Detect();
+                site.Folder.File(@"Logs/colleval.log", "Refreshing $$<SMS_COLLECTION_EVALUATOR><Mon Jan 05 10:00:00.000 2015 Pacific Standard Time><thread=10 (0xA)>");
+                var client = new ManagementClass(new ManagementScope(@"\\client1\root\ccm"), new ManagementPath("SMS_Client"), null);
+                client.Put();
+                SiteServer.Add(site.Site, "SMS_R_System", "Name", "client1", "IPAddresses", new[] { "client1" });
+                SiteServer.Add(site.Site, "SMS_Report", "ReportID", 7u, "Name", "Intel: report A");
+                SiteServer.Add(site.Site, "SMS_Report", "ReportID", 8u, "Name", "Intel: report B");
+                SiteServer.Add(site.Site, "SMS_ReportDashboard", "DashboardID", 3u, "Name", "Intel SCS Discovery");
+                var actions = new WQLActions2012(performer.SCCMProperties, new SCSProperties());
+                try
+                {
+                    for (int i = 0; i < 2; i++)
+                        Assert.ThrowsAny<Exception>(() => actions.EnforceImmediateHardwareInventory(null, null));
+                }
+                finally
+                {
+                    client.Delete();
+                }
+                var rule = ((ManagementBaseObject[])Single(site, "select * from SMS_Collection where Name='Intel SCS SCCM extention temporary collection'")["CollectionRules"]).Single();
+                Assert.Equal("select * from SMS_R_System Where Name='client1' OR IPAddresses='client1'", rule["QueryExpression"]);
+
+                actions.DeleteReports(new List<int> { 7 });
+                actions.DeleteDashboard(3);
+
+                Assert.Equal(new[] { "Intel: report B" }, Names(site, "SMS_Report"));
+                Assert.Empty(Names(site, "SMS_ReportDashboard"));
             }
         }
 

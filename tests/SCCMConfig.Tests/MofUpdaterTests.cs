@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Management;
 using SCCMConfig.Actions.MofUpdater;
 using SCCMConfig.Domain;
 using Xunit;
@@ -22,6 +24,22 @@ namespace SCCMConfig.Tests
                 var updater = new MOFUpdater2012(new SCSProperties(), new SCCMInstallationProperties { MOFfolder = hinv.Path });
 
                 Assert.Equal(version, updater.AMTMofVersion?.ToString());
+            }
+        }
+
+        [Fact]
+        public void EveryInventoryClassIsImportedIntoTheNamespaceOfItsPragma()
+        {
+            using (var site = new SiteServer())
+            {
+                foreach (var name in new[] { "SMS_InventoryClass", "SMS_InventoryClassProperty" })
+                    new ManagementClass(site.Site, new ManagementPath(name), null).Put();
+
+                Assert.True(new MOFUpdater2012(new SCSProperties(), new SCCMInstallationProperties()).AddHIClassesThroughWMI());
+
+                var namespaces = new ManagementObjectSearcher(site.Site, new ObjectQuery("select * from SMS_InventoryClass")).Get().Cast<ManagementBaseObject>().Select(x => (string)x["Namespace"]).ToList();
+                Assert.True(namespaces.Count > 1);
+                Assert.All(namespaces, x => Assert.Equal(@"\\\\.\\root\\cimv2\\SMS", x));
             }
         }
 

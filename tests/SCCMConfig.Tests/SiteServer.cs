@@ -66,7 +66,7 @@ namespace SCCMConfig.Tests
             cls.Put();
         }
 
-        private static void Add(ManagementScope scope, string className, params object[] values)
+        internal static void Add(ManagementScope scope, string className, params object[] values)
         {
             var cls = new ManagementClass(scope, new ManagementPath(className), null);
             cls.Put();

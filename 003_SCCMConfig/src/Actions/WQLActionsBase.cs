@@ -187,7 +187,7 @@ namespace SCCMConfig.Actions
 
                     if (string.IsNullOrEmpty(targetClient.ClientName) || targetClient.ClientName == "127.0.0.1")
                     {
-                        return DateTime.MinValue;
+                        continue;
                     }
 
                     Report("Client address to invoke hardware inventory: " + targetClient.ClientName);
@@ -231,7 +231,7 @@ namespace SCCMConfig.Actions
 
 
                     // Invoke hardware inventory detected on target machine
-                    SCCMCommandImpl.TemporaryCollection.Collections[0].Queries[0].Rule += string.Format(" Where Name='{0}' OR IPAddresses='{0}'", EscapeWqlString(targetClient.ClientName));
+                    SCCMCommandImpl.TemporaryCollection.Collections[0].Queries[0] = new Query { Description = SCCMCommandImpl.ALL_MACHINES.Description, Rule = SCCMCommandImpl.ALL_MACHINES.Rule + string.Format(" Where Name='{0}' OR IPAddresses='{0}'", EscapeWqlString(targetClient.ClientName)) };
 
                     List<string> newCollections = CreateCollections("SMS00001", SCCMCommandImpl.TemporaryCollection, true);
 
@@ -282,6 +282,9 @@ namespace SCCMConfig.Actions
                         Report("Failed to perform remote hardware inventory on client: " + targetClient.ClientName);
 
                 } // End of clients lookup loop
+
+                if (!isInvocationExecuted)
+                    return DateTime.MinValue;
             }
             catch (Exception ex)
             {
@@ -1140,19 +1143,17 @@ namespace SCCMConfig.Actions
         {
             try
             {
-                IResultObject package = _Connection.CreateInstance("SMS_DistributionPoint");
-                package["PackageID"].StringValue = existingPackageID;
-
                 // NAL Share and site code retrieval query
                 IResultObject qResult = _Connection.QueryProcessor.ExecuteQuery(
                     "SELECT * FROM SMS_SystemResourceList WHERE RoleName='SMS Distribution Point'");
                 foreach (IResultObject wmiInstanceResult in qResult)
                 {
+                    IResultObject package = _Connection.CreateInstance("SMS_DistributionPoint");
+                    package["PackageID"].StringValue = existingPackageID;
                     package["ServerNALPath"].StringValue = wmiInstanceResult["NALPath"].StringValue;
                     package["SiteCode"].StringValue = wmiInstanceResult["SiteCode"].StringValue;
+                    package.Put();
                 }
-
-                package.Put();
             }
             catch (SmsException ex1)
             {
@@ -1375,12 +1376,12 @@ namespace SCCMConfig.Actions
 
         public void DeleteReport(int reportID)
         {
-            DeleteWQL("SMS_Report", "ReportID", reportID.ToString());
+            DeleteWQL("SMS_Report", "ReportID", reportID.ToString(), "ReportID");
         }
 
         public void DeleteDashboard(int dashboardID)
         {
-            DeleteWQL("SMS_ReportDashboard", "DashboardID", dashboardID.ToString());
+            DeleteWQL("SMS_ReportDashboard", "DashboardID", dashboardID.ToString(), "DashboardID");
         }
 
         public void DeleteCollection(string pCollectionName)

@@ -79,7 +79,7 @@ namespace SCCMConfig.Actions.Batch_Files
                         foreach (var folder in exsisted)
                         {
                             if (((!string.IsNullOrEmpty(item.PathToSourceFiles)) &&
-                                Path.GetDirectoryName(item.PathToSourceFiles).Equals(folder, StringComparison.InvariantCultureIgnoreCase)) || item.IsActionFolder(folder))
+                                Path.GetDirectoryName(item.PathToSourceFiles).Equals(folder, StringComparison.InvariantCultureIgnoreCase)) || item.IsActionFolder(folder) || backedup.Contains(folder))
                             {
                                 Uninstall(folder);
                             }
@@ -142,7 +142,7 @@ namespace SCCMConfig.Actions.Batch_Files
             try
             {
                 Directory.GetFiles(PackageFolder).ToList().ForEach(File.Delete);
-                new DirectoryInfo(PackageFolder).GetDirectories().Select(x => x.FullName).ToList().ForEach(Directory.Delete);
+                new DirectoryInfo(PackageFolder).GetDirectories().Select(x => x.FullName).ToList().ForEach(x => Directory.Delete(x, true));
                 Directory.Delete(PackageFolder);
             }
             catch (Exception)

@@ -68,7 +68,7 @@ namespace SCCMConfig.Actions.MofUpdater
 		{
 			var _WMI = new SCSWMI.WMI_SCCM_Server_DAL();
 
-			string strFile = SCCMConfig.DAL.ResourceExtractor.GetTextFileFromResource(sms_def_mof);
+			string strFile = SCCMConfig.DAL.ResourceExtractor.GetTextFileFromResource(mof_resource_prefix + sms_def_mof);
 
 			bool hasStartedClass = false; //flag showing that we're reading the correct HInv class
 			string _currentNamespace = "";
@@ -149,7 +149,7 @@ namespace SCCMConfig.Actions.MofUpdater
 							// A new list is needed because hiClass still holds the old one.
 							_currentProperties = new System.Collections.Generic.List<SCSWMI.WMI_SCCM_Server_DAL.SccmHInvClassProperty>();
 
-							_currentNamespace = _currentClassName = _currentSMS_ClassID = "";
+							_currentClassName = _currentSMS_ClassID = "";
 
 							// create the class in WMI
 							_WMI.ImportHInvWMIClass(hiClass);

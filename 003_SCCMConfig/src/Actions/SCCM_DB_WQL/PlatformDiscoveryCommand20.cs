@@ -43,7 +43,7 @@ namespace SCCMConfig.Actions.SCCM_DB_WQL
             }
 
             List<Collection> list = CreateCollections(OldKnownSolutions, true);
-            list.AddRange(CreateCollections(localPlugins, false));
+            list.AddRange(CreateCollections(localPlugins, false).FindAll(x => x != colAllMSSystems));
             return list;
         }
 

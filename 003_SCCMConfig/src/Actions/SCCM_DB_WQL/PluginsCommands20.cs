@@ -275,7 +275,7 @@ namespace SCCMConfig.Actions.SCCM_DB_WQL {
     public PluginsCommands20(Guid uuid, string name, string msiPath) {
       _uuid = uuid;
       _name = string.IsNullOrEmpty(name) || name.Length < 34 ? name : name.Substring(0, 33);
-      _name = _name.Replace("®", "");
+      _name = _name?.Replace("®", "");
       _msiPath = msiPath;
       switch (uuid.ToString()) {
         case "a5e80b51-5429-4904-b412-589470884e97": _solution = ACISolutions.AMT; break;

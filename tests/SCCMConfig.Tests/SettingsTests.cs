@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using SCCMConfig.DAL;
 using SCCMConfig.Domain;
 using Xunit;
@@ -16,21 +17,28 @@ namespace SCCMConfig.Tests
             {
                 var source = site.File("source/ACUConfig.exe");
                 var profile = site.File("source/profile.xml");
+                var plugFolder = Directory.CreateDirectory(Path.Combine(SiteServer.Packages, "Plug Installation")).FullName;
                 var scs = new SCSProperties { SCCMPackageFolderPath = SiteServer.Packages };
                 scs.Plugins.Add(new PluginProperties("Intel AMT") { Task = FeatureProperties.FeatureTask.Install, EnabledFeatureModes = { "CONFIGURE" }, PathToSourceFiles = source, ProfileName = profile, RCSIntegration = true });
+                scs.Plugins.Add(new PluginProperties("Plug") { Task = FeatureProperties.FeatureTask.Install, PathToSourceFiles = Path.GetDirectoryName(source), ProfileName = profile });
                 scs.PlatformDiscovery.Task = FeatureProperties.FeatureTask.Remove;
                 scs.PlatformDiscovery.PathToSourceFiles = source;
+                scs.Framework.FeatureVersion = new Version(3, 2);
 
                 var xml = SCSAssistor.Freeze(true, scs, new SCCMInstallationProperties { SiteCode = "ABC" });
                 var thawed = new SCSProperties();
                 var container = SCSAssistor.Thaw(thawed, new SCCMInstallationProperties(), xml);
+                Directory.Delete(SiteServer.Packages, true);
 
-                var amt = thawed.Plugins.Single();
+                var amt = thawed.Plugins[0];
                 var amtFolder = Path.Combine(SiteServer.Packages, "Intel AMT Actions");
                 Assert.Equal(FeatureProperties.FeatureTask.Preserve, amt.Task);
                 Assert.True(amt.IsInstalled && amt.InstalledWithRCSIntegration);
                 Assert.Equal(Path.Combine(amtFolder, "ACUConfig.exe"), amt.PathToSourceFiles);
                 Assert.Equal(Path.Combine(amtFolder, "profile.xml"), amt.ProfileName);
+                Assert.Equal(plugFolder, thawed.Plugins[1].PathToSourceFiles);
+                Assert.Equal(Path.Combine(plugFolder, "profile.xml"), thawed.Plugins[1].ProfileName);
+                Assert.Equal(new Version(3, 2), thawed.Framework.FeatureVersion);
                 Assert.Equal(FeatureProperties.FeatureTask.Preserve, thawed.PlatformDiscovery.Task);
                 Assert.False(thawed.PlatformDiscovery.IsInstalled);
                 Assert.Equal("", thawed.PlatformDiscovery.PathToSourceFiles);
@@ -74,7 +82,14 @@ namespace SCCMConfig.Tests
                 var path = folder.File("colleval.log");
                 File.WriteAllLines(path, log);
 
-                Assert.Equal(noError, new SCCMLogParser(path).VerifyCollEvalLogNoError(latest));
+                var parser = new SCCMLogParser(path);
+                Assert.Equal(noError, parser.VerifyCollEvalLogNoError(latest));
+
+                File.Delete(path);
+                var update = new Thread(() => { try { parser.UpdateLog(); } catch (IOException) { } });
+                update.Start();
+                update.Join();
+                Assert.Equal(noError, parser.VerifyCollEvalLogNoError(latest));
             }
         }
     }

@@ -184,9 +184,8 @@ namespace SCCMConfig.DAL
             uint dwDisposition = 0;
             // Example: a read in the 64-bit view gives 0x20019 | 0x100 = 0x20119.
             uint security = needWritePermissions ? KeyAllAccess : KeyRead;
-            // When inWow6432Node is true no view flag is added, so the call uses the calling
-            // process's default view.
-            security |= inWow6432Node ? 0 : KeyWow6464Key;
+            // inWow6432Node selects the 32-bit view, otherwise the 64-bit view is asked for.
+            security |= inWow6432Node ? KeyWow6432Key : KeyWow6464Key;
             // create key if it not present:
             if (create)
             {
@@ -330,6 +329,7 @@ namespace SCCMConfig.DAL
                     }
                 }
             }
+            regInterface.Close();
 
             return subKeyNames;
         }
@@ -401,6 +401,7 @@ namespace SCCMConfig.DAL
                                 // fieldName is read as a string; if it is missing or unreadable,
                                 // the search moves on to the next subkey.
                                 retVal = regInterface2.Read(fieldName, ref retVal2);
+                                regInterface2.Close();
                                 if (retVal == 0)
                                 {
                                     // Example: fieldValue "1.2" with containment on matches a

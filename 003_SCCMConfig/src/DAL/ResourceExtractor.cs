@@ -17,6 +17,7 @@ namespace SCCMConfig.DAL
             BinaryReader br = new BinaryReader(assembly.GetManifestResourceStream("SCCMConfig.Resources." + fileName));
             byte[] bytes;
             bytes = br.ReadBytes(Convert.ToInt32(br.BaseStream.Length));
+            br.Close();
             localContent = System.Text.Encoding.Default.GetString(bytes);
             return localContent;
         }
@@ -44,7 +45,8 @@ namespace SCCMConfig.DAL
             {
                 throw new Exception("Cannot extract file: " + filename);
             }
-            return SaveDLL(br, outputFilename, destinationFolder);
+            using (br)
+                return SaveDLL(br, outputFilename, destinationFolder);
 
         }
 

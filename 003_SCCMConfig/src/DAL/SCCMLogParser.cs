@@ -31,8 +31,11 @@ namespace SCCMConfig.DAL {
         /// </summary>
         public void UpdateLog() {
             _rwl.AcquireWriterLock(3000);
-            _Log = File.ReadAllLines(_PathToCollEvalLog);
-            _rwl.ReleaseWriterLock();
+            try {
+                _Log = File.ReadAllLines(_PathToCollEvalLog);
+            } finally {
+                _rwl.ReleaseWriterLock();
+            }
         }
 
         /// <summary>

@@ -65,7 +65,7 @@ namespace SCCMConfig.DAL
             if (null != regRoot)
             {
                 if (((IList<string>)regRoot.GetSubKeyNames()).Contains("R2") ||
-                    ((IList<string>)regRoot.GetSubKeyNames()).Contains("R2"))
+                    ((IList<string>)regRoot.GetSubKeyNames()).Contains("R3"))
                 {
                     return true;
                 }
@@ -186,7 +186,7 @@ namespace SCCMConfig.DAL
             string keyplateform = "Platform";
             RegistryInterface.QueryKey(RegistryInterface.HkeyLocalMachine, false, _SCCM_Reg_ComponentServers, componentServerValid, true, ref keyinstall, ref pInstallationFolder);
             RegistryInterface.QueryKey(RegistryInterface.HkeyLocalMachine, false, _SCCM_Reg_ComponentServers, componentServerValid, true, ref keyplateform, ref cPlatform);
-            pArchi = GetArchitecture(cPlatform, pInstallationFolder);
+            pArchi = GetArchitecture((cPlatform ?? "").ToLower(), pInstallationFolder);
             return pInstallationFolder;
         }
     }

@@ -333,7 +333,7 @@ namespace SCCMConfig.Domain
             writer.WriteStartElement("RCSIntegration");
             writer.WriteValue(RCSIntegration);
             writer.WriteEndElement();
-            new XmlSerializer(typeof(Version)).Serialize(writer, this.FeatureVersion);
+            writer.WriteElementString("Version", Convert.ToString(this.FeatureVersion));
             new XmlSerializer(typeof(Guid)).Serialize(writer, this.UUID);
             writer.WriteStartElement("EnabledFeatureModes");
             new XmlSerializer(typeof(List<string>)).Serialize(writer, this.EnabledFeatureModes);
@@ -358,7 +358,8 @@ namespace SCCMConfig.Domain
                 RCSIntegration = reader.ReadContentAsBoolean();
                 reader.ReadEndElement();
             }
-            this.FeatureVersion = (Version)new XmlSerializer(typeof(Version)).Deserialize(reader);
+            string cVersion = reader.ReadElementString("Version");
+            this.FeatureVersion = string.IsNullOrEmpty(cVersion) ? null : new Version(cVersion);
             this.UUID = (Guid)new XmlSerializer(typeof(Guid)).Deserialize(reader);
             if (reader.IsStartElement("EnabledFeatureModes"))
             {

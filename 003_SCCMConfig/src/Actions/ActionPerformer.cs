@@ -34,12 +34,11 @@ namespace SCCMConfig.Actions {
             AppDomain.CurrentDomain.AssemblyResolve += (x, y) => {
                 try {
                     var name = y.Name.Split(',')[0] + ".dll";
-                    using (var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(string.Format("SCCMConfig.Resources.{0}", name))) {
-                        if (stream != null) {
-                            var block = new byte[stream.Length];
-                            stream.Read(block, 0, (int)stream.Length);
-                            return Assembly.Load(block);
-                        }
+                    using var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(string.Format("SCCMConfig.Resources.{0}", name));
+                    if (stream != null) {
+                        var block = new byte[stream.Length];
+                        stream.Read(block, 0, (int)stream.Length);
+                        return Assembly.Load(block);
                     }
                     if (_Props == null) {
                         var prober = new SCCMProber();

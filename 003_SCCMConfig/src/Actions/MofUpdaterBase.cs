@@ -275,7 +275,7 @@ namespace SCCMConfig.Actions
                 throw new ArgumentNullException("com");
             }
 
-            using (Process p = new Process
+            using Process p = new Process
             {
                 StartInfo =
                 {
@@ -287,23 +287,22 @@ namespace SCCMConfig.Actions
                     CreateNoWindow = true,
                     WindowStyle = ProcessWindowStyle.Minimized,
                 }
-            })
-            {
-                p.Start();
-                p.StandardInput.Write("ydf");
-                p.StandardInput.Close();
-                var temp = p.StandardOutput.ReadToEnd();
-                p.WaitForExit(1000 * 60 * 5); //5 Minutes
-                if (!p.HasExited)
-                {
-                    p.Kill();
-                    throw new Exception(string.Format(Resources.MofCompilationDidntFinish, com + parameters, temp));
-                }
+            };
 
-                if (p.ExitCode != 0)
-                {
-                    throw new Exception(string.Format(Resources.MofCompilationFailed, p.ExitCode, com+parameters, temp));
-                }
+            p.Start();
+            p.StandardInput.Write("ydf");
+            p.StandardInput.Close();
+            var temp = p.StandardOutput.ReadToEnd();
+            p.WaitForExit(1000 * 60 * 5); //5 Minutes
+            if (!p.HasExited)
+            {
+                p.Kill();
+                throw new Exception(string.Format(Resources.MofCompilationDidntFinish, com + parameters, temp));
+            }
+
+            if (p.ExitCode != 0)
+            {
+                throw new Exception(string.Format(Resources.MofCompilationFailed, p.ExitCode, com+parameters, temp));
             }
         }
 

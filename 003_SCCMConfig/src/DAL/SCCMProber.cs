@@ -61,7 +61,7 @@ namespace SCCMConfig.DAL
 
         private bool Detect2007R2()
         {
-            RegistryKey regRoot = Registry.LocalMachine.OpenSubKey(_SCCM_Reg_Root, false);
+            using RegistryKey regRoot = Registry.LocalMachine.OpenSubKey(_SCCM_Reg_Root, false);
             if (null != regRoot)
             {
                 if (((IList<string>)regRoot.GetSubKeyNames()).Contains("R2") ||
@@ -84,7 +84,7 @@ namespace SCCMConfig.DAL
             if (!fromWMI)
             {
                 string version_2007_2012 = "";
-                RegistryKey regRoot = Registry.LocalMachine.OpenSubKey(_SCCM_Reg_Root, false);
+                using RegistryKey regRoot = Registry.LocalMachine.OpenSubKey(_SCCM_Reg_Root, false);
                 if ((null != regRoot) && ((IList<string>)regRoot.GetValueNames()).Contains(valueName))
                 {
                     version_2007_2012 = regRoot.GetValue(valueName).ToString();
@@ -113,9 +113,10 @@ namespace SCCMConfig.DAL
                 {
                     // the expected structure of key path: "SOFTWARE\\Microsoft\\SMS\\Components\\SMS_SITE_COMPONENT_MANAGER\\Component Servers\\SERVER_NAME.DOMAIN_NAME"
                     string serverKeyPath = Path.Combine(_SCCM_Reg_ComponentServers, serverKey);
-                    RegistryKey regServer = Registry.LocalMachine.OpenSubKey(serverKeyPath, false);
+                    using RegistryKey regServer = Registry.LocalMachine.OpenSubKey(serverKeyPath, false);
                     if (!regServer.GetSubKeyNames().Contains("Components", StringComparer.OrdinalIgnoreCase)) return false;
-                    string[] regTempSubKeys = regServer.OpenSubKey("Components", false).GetSubKeyNames();
+                    using RegistryKey regComponents = regServer.OpenSubKey("Components", false);
+                    string[] regTempSubKeys = regComponents.GetSubKeyNames();
                     return SCCMcomponentsAll.All(y => regTempSubKeys.Contains(y, StringComparer.OrdinalIgnoreCase)) &&
                            SCCMcomponentsAny.Any(y => regTempSubKeys.Contains(y, StringComparer.OrdinalIgnoreCase));
                 };

@@ -29,7 +29,7 @@ namespace SCCMConfig.Domain {
 
                 //in this case the object type is Plugin, so change the corresponding param         (3.12.13)
                 if (fp is PluginProperties && File.Exists((fp as PluginProperties).ProfileName))
-                    (fp as PluginProperties).ProfileName = Directory.Exists((fp as PluginProperties).ProfileName) ? PackageFolderPath : Path.Combine(PackageFolderPath, new FileInfo((fp as PluginProperties).ProfileName).Name);
+                    (fp as PluginProperties).ProfileName = Path.Combine(PackageFolderPath, new FileInfo((fp as PluginProperties).ProfileName).Name);
             }
 
             TextWriter writer = new StringWriter();

@@ -390,7 +390,7 @@ namespace SCCMConfig.DAL
                             (checkContainString && keyName2.Contains(keyName)))
                         {
                             // With no fieldName, the first subkey whose name matches is enough.
-                            if (isEmptyFieldName) return true;
+                            if (isEmptyFieldName) { regInterface.Close(); return true; }
                             string retVal2 = null;
                             RegistryInterface regInterface2 = new RegistryInterface();
                             // The subkey is opened by joining keyPath and its name with a
@@ -411,6 +411,7 @@ namespace SCCMConfig.DAL
                                         (checkContainString && retVal2.Contains(fieldValue)))
                                     {
                                         fieldValue = retVal2;
+                                        regInterface.Close();
                                         return true;
                                     }
                                 }
@@ -424,7 +425,7 @@ namespace SCCMConfig.DAL
             if (cValues > 0)
             {
                 // With no fieldName this returns true even if no subkey name matched keyName.
-                if (isEmptyFieldName) return true;
+                if (isEmptyFieldName) { regInterface.Close(); return true; }
                 string retVal2 = null;
                 retVal = regInterface.Read(fieldName, ref retVal2);
                 if (retVal == 0)
@@ -434,11 +435,13 @@ namespace SCCMConfig.DAL
                         (checkContainString && retVal2.Contains(fieldValue)))
                     {
                         fieldValue = retVal2;
+                        regInterface.Close();
                         return true;
                     }
                 }
             }
             // false leaves fieldValue unchanged.
+            regInterface.Close();
             return false;
         }
 

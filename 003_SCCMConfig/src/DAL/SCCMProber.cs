@@ -104,9 +104,8 @@ namespace SCCMConfig.DAL
         /// <returns>The path to the SCCM installation folder. Note that SCCM must be running on this machine.</returns>
         private string GetSCCMInstallationFolder(out Architecture pArchi)
         {
-            RegistryKey regComponentServers = null;
             pArchi = Architecture.Unknown;
-            regComponentServers = Registry.LocalMachine.OpenSubKey(_SCCM_Reg_ComponentServers, false);
+            using RegistryKey regComponentServers = Registry.LocalMachine.OpenSubKey(_SCCM_Reg_ComponentServers, false);
             if (regComponentServers != null)
             {
                 Func<string, bool> isValid = serverKey =>
@@ -121,7 +120,7 @@ namespace SCCMConfig.DAL
                            SCCMcomponentsAny.Any(y => regTempSubKeys.Contains(y, StringComparer.OrdinalIgnoreCase));
                 };
 
-                RegistryKey regInstallation = regComponentServers.GetSubKeyNames()
+                using RegistryKey regInstallation = regComponentServers.GetSubKeyNames()
                     .Where(isValid)
                     .Select(subKey => Registry.LocalMachine.OpenSubKey(Path.Combine(_SCCM_Reg_ComponentServers, subKey), false))
                     .First();

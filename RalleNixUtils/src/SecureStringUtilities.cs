@@ -26,34 +26,34 @@ namespace RalleNix.Utils
                 return false;
             }
 
-            IntPtr ptr = IntPtr.Zero;
-            IntPtr ptr2 = IntPtr.Zero;
-            bool flag = true;
+            IntPtr selfBstr = IntPtr.Zero;
+            IntPtr otherBstr = IntPtr.Zero;
+            bool equal = true;
             RuntimeHelpers.ExecuteCodeWithGuaranteedCleanup(delegate (object obj)
             {
-                ptr = Marshal.SecureStringToBSTR(self);
-                ptr2 = Marshal.SecureStringToBSTR(other);
-                char* ptr3 = (char*)((void*)ptr);
-                for (char* ptr4 = (char*)((void*)ptr2); *ptr3 != '\0' && *ptr4 != '\0'; ptr3++, ptr4++)
+                selfBstr = Marshal.SecureStringToBSTR(self);
+                otherBstr = Marshal.SecureStringToBSTR(other);
+                char* selfChar = (char*)selfBstr;
+                for (char* otherChar = (char*)otherBstr; *selfChar != '\0' && *otherChar != '\0'; selfChar++, otherChar++)
                 {
-                    if (*ptr3 != *ptr4)
+                    if (*selfChar != *otherChar)
                     {
-                        flag = false;
+                        equal = false;
                         break;
                     }
                 }
             }, delegate (object obj, bool isException)
             {
-                if (ptr != IntPtr.Zero)
+                if (selfBstr != IntPtr.Zero)
                 {
-                    Marshal.ZeroFreeBSTR(ptr);
+                    Marshal.ZeroFreeBSTR(selfBstr);
                 }
-                if (ptr2 != IntPtr.Zero)
+                if (otherBstr != IntPtr.Zero)
                 {
-                    Marshal.ZeroFreeBSTR(ptr2);
+                    Marshal.ZeroFreeBSTR(otherBstr);
                 }
             }, null);
-            return flag;
+            return equal;
         }
 
         public static string ConvertToUnsecureString(this System.Security.SecureString securePassword)

@@ -40,13 +40,13 @@ namespace RalleNix.Utils
 
                 var remainingOptions = Enumerable.Range(0, len).ToList();
                 int firstOfNextGroup = 0;
-                foreach (int AffirmamentSize in CharsGroupSizes)
+                foreach (int groupSize in CharsGroupSizes)
                 {
-                    var options = AllChars.Skip(firstOfNextGroup).Take(AffirmamentSize).ToArray();
+                    var options = AllChars.Skip(firstOfNextGroup).Take(groupSize).ToArray();
                     var option = remainingOptions[bytes[j] % remainingOptions.Count];
                     remainingOptions.RemoveAt(bytes[j] % remainingOptions.Count); j++;
-                    password.SetAt(option, options[bytes[j] % AffirmamentSize]); j++;
-                    firstOfNextGroup += AffirmamentSize;
+                    password.SetAt(option, options[bytes[j] % groupSize]); j++;
+                    firstOfNextGroup += groupSize;
                 }
 
             }, (obj, isException) =>

@@ -20,8 +20,8 @@ namespace SCSWMI
         {
         }
 
-        private ManagementScope ConnectToScope(string site) {
-            return new WMI_DAL(_ClientAddress, "", (SecureString)null).Connect(site);
+        private ManagementScope ConnectToScope(string pNamespace) {
+            return new WMI_DAL(_ClientAddress, "", null).Connect(pNamespace);
         }
 
 
@@ -33,9 +33,9 @@ namespace SCSWMI
             ManagementScope ms = ConnectToScope("SMS");
             string q = "select * from SMS_ProviderLocation";
 
-            ManagementObjectSearcher searcher1 = new ManagementObjectSearcher(ms, new ObjectQuery(q));
-            ManagementObjectCollection moc1 = searcher1.Get();
-            foreach (ManagementObject mo in moc1) {
+            ManagementObjectSearcher searcher = new ManagementObjectSearcher(ms, new ObjectQuery(q));
+            ManagementObjectCollection moc = searcher.Get();
+            foreach (ManagementObject mo in moc) {
                 site = mo["SiteCode"].ToString();
                 _ServerName = mo["Machine"].ToString();
                 break;
@@ -80,8 +80,8 @@ namespace SCSWMI
         {
             ver = Assembly.GetExecutingAssembly().GetName().Version; 
             // Return TRUE - VERSION 1.0 and 2.0 exist. The output variable adjusts its value accordingly to indicate the fast class presence.
-            string CINfastQuery = "SMS_G_System_Intel_AMT_ConfigurationInfo";
-            ManagementBaseObject mboFirstTryResult = Are2012MOFimportedFromUI(CINfastQuery);
+            string fastClassName = "SMS_G_System_Intel_AMT_ConfigurationInfo";
+            ManagementBaseObject mboFirstTryResult = Are2012MOFimportedFromUI(fastClassName);
             if (mboFirstTryResult == null)
             {
                 return false;
@@ -91,13 +91,13 @@ namespace SCSWMI
                 if (mboFirstTryResult.Properties["LastSyncClock"].Type == CimType.String)
                 {
                     // Further check for version 2.1 - additional property in the slow class
-                    string slowQuery = "SMS_G_System_Intel_AMT_ManageabilityInfo_Capabilities_SupportedCertificatesKeyLengths";
-                    ManagementBaseObject mboAMTExtensions = Are2012MOFimportedFromUI(slowQuery);
+                    string slowClassName = "SMS_G_System_Intel_AMT_ManageabilityInfo_Capabilities_SupportedCertificatesKeyLengths";
+                    ManagementBaseObject mboAMTExtensions = Are2012MOFimportedFromUI(slowClassName);
                     if (mboAMTExtensions != null)
                     {
-                        foreach (PropertyData prop2 in mboAMTExtensions.Properties)
+                        foreach (PropertyData prop in mboAMTExtensions.Properties)
                         {
-                            switch (prop2.Name)
+                            switch (prop.Name)
                             {
                                 case "SupportedKeyLength":
                                     // VERSION 2.1 only - this property exists in the slow class only
@@ -274,14 +274,14 @@ namespace SCSWMI
 
                 foreach (ManagementBaseObject client in moc) {
                     String IPAddr = "";
-                    String LastName = "";
+                    String clientName = "";
                     if (client["IPAddresses"] != null && ((string[])client["IPAddresses"]).Length > 0) {
-                        LastName = IPAddr = ((string[])client["IPAddresses"])[0];
+                        clientName = IPAddr = ((string[])client["IPAddresses"])[0];
                     } 
                     if (client["Name"] != null && ((string)client["Name"]).Length > 0) {
-                        LastName = (string)client["Name"];
+                        clientName = (string)client["Name"];
                         if (string.IsNullOrEmpty(IPAddr)) {
-                            IPAddr = LastName;
+                            IPAddr = clientName;
                         }
                     }
                     //wsman support?
@@ -297,7 +297,7 @@ namespace SCSWMI
                         continue;
                     }
 
-                    yield return new KeyValuePair<string, string>(LastName, IPAddr);
+                    yield return new KeyValuePair<string, string>(clientName, IPAddr);
                 }                
             }
             yield return new KeyValuePair<string, string>();
@@ -335,9 +335,9 @@ namespace SCSWMI
             if (moc.Count > 0)
             {
                 List<String> capabilities = new List<String>();
-                foreach (ManagementBaseObject site in moc)
+                foreach (ManagementBaseObject role in moc)
                 {
-                    capabilities.Add(site["RoleName"].ToString());
+                    capabilities.Add(role["RoleName"].ToString());
                 }
                 return capabilities;
             }
@@ -352,15 +352,15 @@ namespace SCSWMI
             searcher.Options.Timeout = new TimeSpan(0, 0, 60);
             ManagementObjectCollection moc = searcher.Get();
             hasCAS = false;
-            SCCM2012SiteType site = SCCM2012SiteType.Unknown;
+            SCCM2012SiteType siteType = SCCM2012SiteType.Unknown;
             if (moc.Count > 0)
             {
-                foreach (ManagementBaseObject obj in moc)
+                foreach (ManagementBaseObject smsSite in moc)
                 {
-                    SCCM2012SiteType thisType = (SCCM2012SiteType)Int32.Parse(obj["Type"].ToString());
-                    if (obj["SiteCode"].ToString().ToLower().Trim().Equals(pSiteCode.ToLower()))
+                    SCCM2012SiteType thisType = (SCCM2012SiteType)Int32.Parse(smsSite["Type"].ToString());
+                    if (smsSite["SiteCode"].ToString().ToLower().Trim().Equals(pSiteCode.ToLower()))
                     {
-                        site = thisType;
+                        siteType = thisType;
                     }
                     if (thisType == SCCM2012SiteType.CentralAdministrationSite)
                     {
@@ -368,7 +368,7 @@ namespace SCSWMI
                     }
                 }
             }
-            return site;
+            return siteType;
         }
 
         public string GetCASFQDN(string pPrimarySiteCode)
@@ -443,8 +443,7 @@ namespace SCSWMI
                 ManagementObject inventoryClassPropertyInstance = inventoryClassProperty.CreateInstance();
                 inventoryClassPropertyInstance["PropertyName"] = prop.PropertyName;
                 inventoryClassPropertyInstance["IsKey"] = prop.IsKey;
-                int iCIM2type = ConvertToCIMV2Type(prop.PropertyType, prop.IsArray);
-                inventoryClassPropertyInstance["Type"] = iCIM2type;
+                inventoryClassPropertyInstance["Type"] = ConvertToCIMV2Type(prop.PropertyType, prop.IsArray);
 
                 inventoryClassPropertiesList.Add(inventoryClassPropertyInstance);
             }

@@ -284,16 +284,15 @@ namespace SCSWMI
                             IPAddr = clientName;
                         }
                     }
-                    //wsman support?
-                    bool haswsman = false;
+                    bool clientInstalled = false;
                     try {
                         if (WMI_SCCM_Client_DAL.IsClientInstalled(IPAddr)) {
-                            haswsman = true;
+                            clientInstalled = true;
                         }
                     }
                     catch { }
                      
-                    if (!haswsman){
+                    if (!clientInstalled){
                         continue;
                     }
 

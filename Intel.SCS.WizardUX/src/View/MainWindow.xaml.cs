@@ -22,8 +22,8 @@ namespace Intel.SCS.WizardUX.View
             AppDomain.CurrentDomain.AssemblyResolve +=
             delegate(object sender, ResolveEventArgs pArgs)
             {
-                String thisExe = pArgs.Name.Split(',')[0] + ".dll";
-                using System.IO.Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(String.Format("Intel.SCS.WizardUX.Resources.{0}", thisExe));
+                String assemblyFileName = pArgs.Name.Split(',')[0] + ".dll";
+                using System.IO.Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(String.Format("Intel.SCS.WizardUX.Resources.{0}", assemblyFileName));
                 if (stream == null)
                 {
                     return null;

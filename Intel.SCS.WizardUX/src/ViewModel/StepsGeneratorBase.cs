@@ -48,10 +48,10 @@ namespace Intel.SCS.WizardUX.ViewModel
         }
 
 
-        protected virtual void x_RaiseShowModal(bool arg1, string arg2)
+        protected virtual void x_RaiseShowModal(bool toShow, string text)
         {
             if (ShowModal != null)
-                ShowModal(arg1, arg2);
+                ShowModal(toShow, text);
         }
 
         public virtual StepViewModel GetPrevStep()

@@ -155,9 +155,9 @@ namespace Intel.SCSUICommons.Controls
             DataObject.AddCopyingHandler(box, box.OnCancelCommand);
 
             string originalString = originalValue as string ?? String.Empty;
-            // Despite its name this is the length of the incoming text, which becomes
-            // PasswordLength; passwordLength is the password length before the edit.
-            int oldLength = originalString.Length;
+            // The length of the incoming text, which becomes PasswordLength; passwordLength is
+            // the password length before the edit.
+            int textLength = originalString.Length;
             int passwordLength = box.Password.Length;
 
             lock (box.toLock)
@@ -182,8 +182,8 @@ namespace Intel.SCSUICommons.Controls
                     box.Password.Clear();
                     if (bindingExpression != null) bindingExpression.UpdateSource();
 
-                    if (passwordLength != oldLength)
-                        box.PasswordLength = oldLength;
+                    if (passwordLength != textLength)
+                        box.PasswordLength = textLength;
 
                     return originalValue;
                 }
@@ -225,8 +225,8 @@ namespace Intel.SCSUICommons.Controls
                 return String.Empty;
             }
 
-            if (passwordLength != oldLength)
-                box.PasswordLength = oldLength;
+            if (passwordLength != textLength)
+                box.PasswordLength = textLength;
 
             // Only symbols ever reach the Text property: one per character of the incoming text.
             return new String(box.PasswordSymbol, originalString.Length);
@@ -295,13 +295,13 @@ namespace Intel.SCSUICommons.Controls
         { 
             base.OnRender(drawingContext);
             
-            var monospaceType = new Typeface(defaultFont, FontStyle, FontWeight, FontStretch);
-            var type = new Typeface(textFont, FontStyle, FontWeight, FontStretch);
-            var formattedText = new FormattedText(Text, System.Globalization.CultureInfo.CurrentCulture, FlowDirection, type, FontSize, textForeground);
+            var monospaceTypeface = new Typeface(defaultFont, FontStyle, FontWeight, FontStretch);
+            var typeface = new Typeface(textFont, FontStyle, FontWeight, FontStretch);
+            var formattedText = new FormattedText(Text, System.Globalization.CultureInfo.CurrentCulture, FlowDirection, typeface, FontSize, textForeground);
             // Same text laid out in the monospaced font, used as the width reference; if the
             // requested font renders 40 units wide against 50 here, the font size is multiplied by
             // 1.25.
-            var monospaceFormattedText = new FormattedText(Text, System.Globalization.CultureInfo.CurrentCulture, FlowDirection, monospaceType, FontSize, textForeground);
+            var monospaceFormattedText = new FormattedText(Text, System.Globalization.CultureInfo.CurrentCulture, FlowDirection, monospaceTypeface, FontSize, textForeground);
             
             // force the same size of rendered text and setup text
             if (formattedText.WidthIncludingTrailingWhitespace > 0)

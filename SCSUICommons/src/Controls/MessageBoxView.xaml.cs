@@ -223,40 +223,40 @@ namespace Intel.SCSUICommons.Controls
             catch
             {
                 //Show simple messagebox to inform "for inital messages"
-                var Image1 = MessageBoxImage.None;
-                var Button = MessageBoxButton.OK;
+                var image = MessageBoxImage.None;
+                var button = MessageBoxButton.OK;
                 switch (msgType)
                 {
                     case MessageBoxType.Confirmation:
-                        Image1 = MessageBoxImage.Question;
-                        Button = MessageBoxButton.YesNoCancel;
+                        image = MessageBoxImage.Question;
+                        button = MessageBoxButton.YesNoCancel;
                         break;
                     case MessageBoxType.AbortRetryIgnore:
-                        Image1 = MessageBoxImage.Question;
-                        Button = MessageBoxButton.YesNoCancel;
+                        image = MessageBoxImage.Question;
+                        button = MessageBoxButton.YesNoCancel;
                         break;
                     case MessageBoxType.Information:
-                        Image1 = MessageBoxImage.Asterisk;
+                        image = MessageBoxImage.Asterisk;
                         break;
                     case MessageBoxType.Warning:
-                        Image1 = MessageBoxImage.Exclamation;
+                        image = MessageBoxImage.Exclamation;
                         break;
                     case MessageBoxType.Error:
-                        Image1 = MessageBoxImage.Hand;
+                        image = MessageBoxImage.Hand;
                         break;
                     case MessageBoxType.FatalError:
-                        Image1 = MessageBoxImage.Hand;
+                        image = MessageBoxImage.Hand;
                         break;
                 }
 
-                MessageBoxResult ReturnMessageBoxtype = System.Windows.MessageBox.Show(message, title, Button, Image1);
+                MessageBoxResult result = System.Windows.MessageBox.Show(message, title, button, image);
                 if (replyCallback != null)
                 {
-                    if ((ReturnMessageBoxtype == MessageBoxResult.OK) || (ReturnMessageBoxtype == MessageBoxResult.Yes))
+                    if ((result == MessageBoxResult.OK) || (result == MessageBoxResult.Yes))
                     {
                         replyCallback(true);
                     }
-                    else if (ReturnMessageBoxtype == MessageBoxResult.No)
+                    else if (result == MessageBoxResult.No)
                     {
                         replyCallback(false);
                     }
@@ -445,8 +445,7 @@ namespace Intel.SCSUICommons.Controls
             {
                 System.Windows.Application.Current.ShutdownMode = shutdownMode;
             }
-            var result = view.Result;
-            return result;
+            return view.Result;
         }
 
         /// <summary>

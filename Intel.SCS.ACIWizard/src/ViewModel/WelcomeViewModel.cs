@@ -26,7 +26,6 @@ using SCCMConfig.Domain;
 using SCSWMI;
 using Intel.SCSUICommons.Controls;
 using Intel.SCS.ACIWizard.Model.BLL;
-using Intel.SCS.WizardUX.Model;
 
 namespace Intel.SCS.ACIWizard.ViewModel
 {
@@ -323,8 +322,7 @@ namespace Intel.SCS.ACIWizard.ViewModel
 
                         if (string.IsNullOrEmpty(amtIntegration.Key))
                         {
-                            var amtInt = new AMTIntegrationFeature {Task = InstallerTask.Upgrade};
-                            _Data.Product.Features.Add(AMTIntegrationFeature.Name, amtInt);
+                            _Data.Product.Features.Add(AMTIntegrationFeature.Name, new AMTIntegrationFeature {Task = InstallerTask.Upgrade});
                         }
                         else
                         {
@@ -348,8 +346,7 @@ namespace Intel.SCS.ACIWizard.ViewModel
 
                         if (string.IsNullOrEmpty(platformDiscovery.Key))
                         {
-                            var pd = new PlatformDiscoveryFeature {Task = InstallerTask.Upgrade};
-                            _Data.Product.Features.Add(PlatformDiscoveryFeature.Name, pd);
+                            _Data.Product.Features.Add(PlatformDiscoveryFeature.Name, new PlatformDiscoveryFeature {Task = InstallerTask.Upgrade});
                         }
                         else
                         {

@@ -231,9 +231,7 @@ namespace Intel.SCS.ACIWizard.ViewModel
 			if (!string.IsNullOrEmpty(Path) && iFeature.IsPathValid(Path))
 				ofd.InitialDirectory = System.IO.Path.GetDirectoryName(Path);
 
-			bool? fdr;
-
-			while (((fdr = ofd.ShowDialog()) == true))
+			while (ofd.ShowDialog() == true)
 			{
 				if (iFeature.IsPathValid(ofd.FileName))
 				{
@@ -262,15 +260,15 @@ namespace Intel.SCS.ACIWizard.ViewModel
 				}
 			}
 
-			var para = new DirectoryInfo(path);
-			while (para != null && !para.Exists)
-				para = para.Parent;
+			var folder = new DirectoryInfo(path);
+			while (folder != null && !folder.Exists)
+				folder = folder.Parent;
 
-			if (para == null)
+			if (folder == null)
 				return;
 
 			// Check if the file is in the folder
-			foreach (var item in para.GetFiles())
+			foreach (var item in folder.GetFiles())
 			{
 				if (item.Exists && iFeature.IsPathValid(item.FullName))
 				{
@@ -279,16 +277,16 @@ namespace Intel.SCS.ACIWizard.ViewModel
 				}
 			}
 
-			while (para != null && para.Exists && para.FullName.ToLowerInvariant().Contains("intelscs"))
+			while (folder != null && folder.Exists && folder.FullName.ToLowerInvariant().Contains("intelscs"))
 			{
 				string file = null;
 
 				if (iFeature.getFileFilter().Split('|')[1].Equals("ACUConfig.exe"))
-					file = FindFileCaseInsensitive(para.FullName, new[] { "Configurator", "ACUConfig.exe" });
+					file = FindFileCaseInsensitive(folder.FullName, new[] { "Configurator", "ACUConfig.exe" });
 				else if (iFeature.getFileFilter().Split('|')[1].Equals("HostSolutionManagerInstaller.msi"))
-					file = FindFileCaseInsensitive(para.FullName, new[] { "Solutions_Framework", "Framework", "HostSolutionManagerInstaller.msi" });
+					file = FindFileCaseInsensitive(folder.FullName, new[] { "Solutions_Framework", "Framework", "HostSolutionManagerInstaller.msi" });
 				else if (iFeature.getFileFilter().Split('|')[1].Equals("PlatformDiscovery.exe"))
-					file = FindFileCaseInsensitive(para.FullName, new[] { "Solutions_Framework", "PlatformDiscovery", "PlatformDiscovery.exe" });
+					file = FindFileCaseInsensitive(folder.FullName, new[] { "Solutions_Framework", "PlatformDiscovery", "PlatformDiscovery.exe" });
 
 				if (file != null)
 				{
@@ -296,7 +294,7 @@ namespace Intel.SCS.ACIWizard.ViewModel
 					break;
 				}
 
-				para = para.Parent;
+				folder = folder.Parent;
 			}
 		}
 

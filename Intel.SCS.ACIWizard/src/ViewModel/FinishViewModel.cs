@@ -36,12 +36,10 @@ namespace Intel.SCS.ACIWizard.ViewModel
 
 				var success = _Data.Product.SuccessfullyInstalled;
 
-				var text = isUpgrade ? (success ? Resources.FinishUpgradeSuccessful : Resources.FinishUpgradeFailed) :
+				return isUpgrade ? (success ? Resources.FinishUpgradeSuccessful : Resources.FinishUpgradeFailed) :
 							isChange ? (success ? Resources.ProgressNoteProfileChangeSucceeded : Resources.ProgressNoteProfileChangeFailed) :
 						           	isInstall ? (success ? Resources.FinishInstallationSuccessful : Resources.FinishInstallationFailed) :
 						           	(success ? Resources.ProgressNoteUninstallationSucceeded : Resources.ProgressNoteUninstallationFailure);
-
-				return text;
 			}
 		}
 

@@ -55,9 +55,9 @@ namespace Intel.SCS.ACIWizard.ViewModel
 
         public override bool InitilizeInfo(out string err)
         {
-            bool testConnection = base.InitilizeInfo(out err);
+            bool res = base.InitilizeInfo(out err);
             ExecutionDone = !string.IsNullOrEmpty(RCSAddress);
-            return testConnection;
+            return res;
         }
 
         public override void ValidateInfo(object param)

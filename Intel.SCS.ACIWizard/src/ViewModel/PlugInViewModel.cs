@@ -192,27 +192,27 @@ namespace Intel.SCS.ACIWizard.ViewModel
         {
             _Log.Info("Starting Settings Screen");
             var res = base.InitilizeInfo(out err);
-            var tempProfileProperties = GetPluginProperties();
+            var pluginProperties = GetPluginProperties();
 
             // Install mode is always on and cannot be changed
-            foreach (var feature in PossibleModes.Where(x => x.Name == "INSTALL"))
+            foreach (var mode in PossibleModes.Where(x => x.Name == "INSTALL"))
             {
-                feature.Value = true;
-                feature.CanChooseThisMode = false;
+                mode.Value = true;
+                mode.CanChooseThisMode = false;
             }
 
             if (_Feature.RCSIntegration)
             {
-                SelectedProfile = tempProfileProperties.ProfileName;
+                SelectedProfile = pluginProperties.ProfileName;
                 LoadRCSProfiles();
             }
             else
             {
-                PathToProfileFile = tempProfileProperties.ProfileName;
-                CurrentPassword = tempProfileProperties.ProfileEncryptionPassword ?? new SecureString();
-                foreach (var feature in PossibleModes.Where(x => x.Name == "CONFIGURE" || x.Name == "MAINTENANCE"))
+                PathToProfileFile = pluginProperties.ProfileName;
+                CurrentPassword = pluginProperties.ProfileEncryptionPassword ?? new SecureString();
+                foreach (var mode in PossibleModes.Where(x => x.Name == "CONFIGURE" || x.Name == "MAINTENANCE"))
                 {
-                    feature.CanChooseThisMode = true;
+                    mode.CanChooseThisMode = true;
                 }
             }
             OnPropertyChanged("CurrentPassword");
@@ -244,10 +244,10 @@ namespace Intel.SCS.ACIWizard.ViewModel
                     if (!String.IsNullOrEmpty(error))
                     {
                         MessageBoxView.Error(error);
-                        foreach (var feature in PossibleModes.Where(x => x.Name == "CONFIGURE" || x.Name == "MAINTENANCE"))
+                        foreach (var mode in PossibleModes.Where(x => x.Name == "CONFIGURE" || x.Name == "MAINTENANCE"))
                         {
-                            feature.CanChooseThisMode = false;
-                            feature.Value = false;
+                            mode.CanChooseThisMode = false;
+                            mode.Value = false;
                         }
 
                         Profiles.Clear();
@@ -255,7 +255,7 @@ namespace Intel.SCS.ACIWizard.ViewModel
                     else
                     {
                         // Update
-                        var tempProfile = SelectedProfile;
+                        var previousProfile = SelectedProfile;
                         Profiles.Clear();
                         foreach (var item in RCSProfiles)
                         {
@@ -264,13 +264,13 @@ namespace Intel.SCS.ACIWizard.ViewModel
 
                         if (Profiles.Count > 0)
                         {
-                            if (string.IsNullOrEmpty(tempProfile) || !Profiles.Contains(tempProfile))
+                            if (string.IsNullOrEmpty(previousProfile) || !Profiles.Contains(previousProfile))
                             {
                                 this.SelectedProfile = Profiles[0];
                             }
                             else
                             {
-                                this.SelectedProfile = Profiles.FirstOrDefault(p => p.Equals(tempProfile));
+                                this.SelectedProfile = Profiles.FirstOrDefault(p => p.Equals(previousProfile));
                             }
                         }
                         else
@@ -278,10 +278,10 @@ namespace Intel.SCS.ACIWizard.ViewModel
                             MessageBoxView.Error(Resources.NoProfilesInRCS);
                         }
 
-                        foreach (var feature in PossibleModes.Where(x => x.Name == "CONFIGURE" || x.Name == "MAINTENANCE"))
+                        foreach (var mode in PossibleModes.Where(x => x.Name == "CONFIGURE" || x.Name == "MAINTENANCE"))
                         {
-                            feature.CanChooseThisMode = Profiles.Count > 0;
-                            feature.Value &= Profiles.Count > 0;
+                            mode.CanChooseThisMode = Profiles.Count > 0;
+                            mode.Value &= Profiles.Count > 0;
                         }
 
                         ExecutionDone = CanContinue;
@@ -299,22 +299,22 @@ namespace Intel.SCS.ACIWizard.ViewModel
 
         public override void ValidateInfo(object param)
         {
-            var tempProfileProperties = GetPluginProperties();
-            var xml = tempProfileProperties.ProfileXML;
+            var pluginProperties = GetPluginProperties();
+            var xml = pluginProperties.ProfileXML;
 
             try
             {
                 if (NeedProfile == false || (HostBasedConfiguration && VerifyHBCProfile(ref xml) && VerifyProfilePassword()) || (RCSIntegration && VerifyRemoteFlow()))
                 {
-                    tempProfileProperties.ProfileName = RCSIntegration ? SelectedProfile : PathToProfileFile;
-                    tempProfileProperties.ProfileEncryptionPassword = RCSIntegration ? null : CurrentPassword;
-                    tempProfileProperties.EnabledFeatureModes = PossibleModes.Where((mode) => mode.Value).Select((mode) => mode.Name).ToList();
+                    pluginProperties.ProfileName = RCSIntegration ? SelectedProfile : PathToProfileFile;
+                    pluginProperties.ProfileEncryptionPassword = RCSIntegration ? null : CurrentPassword;
+                    pluginProperties.EnabledFeatureModes = PossibleModes.Where((mode) => mode.Value).Select((mode) => mode.Name).ToList();
                     if (_Feature.Task == InstallerTask.Install &&
                         PossibleModes.Count(p => PossibleModesOriginal[p.Name] != p.Value) > 0)
                     {
                         _Feature.Task = InstallerTask.Change;
                     }
-                    tempProfileProperties.ProfileXML = xml;
+                    pluginProperties.ProfileXML = xml;
                     base.ValidateInfo(param);
                 }
                 ExecutionDone = CanContinue;
@@ -340,9 +340,7 @@ namespace Intel.SCS.ACIWizard.ViewModel
                 fileDialog.InitialDirectory = Path.GetDirectoryName(PathToProfileFile);
             }
 
-            var result = fileDialog.ShowDialog();
-
-            if (result == true)
+            if (fileDialog.ShowDialog() == true)
             {
                 if (File.Exists(fileDialog.FileName))
                 {

@@ -159,8 +159,8 @@ namespace Intel.SCS.ACIWizard.Model
             {
                 File.Delete(SettingsFileFullPath);
             }
-            string cargo = SCSAssistor.Freeze(installSucceeded, scsProperties, sccmInstallationProperties);
-            File.WriteAllText(SettingsFileFullPath, cargo);
+            string settingsXml = SCSAssistor.Freeze(installSucceeded, scsProperties, sccmInstallationProperties);
+            File.WriteAllText(SettingsFileFullPath, settingsXml);
 
             try
             {
@@ -168,7 +168,7 @@ namespace Intel.SCS.ACIWizard.Model
                 if (thisSettingsRegKey == null)
                     thisSettingsRegKey = Registry.LocalMachine.CreateSubKey(_addonRegistryKey);
 
-                thisSettingsRegKey.SetValue("Settings", cargo);
+                thisSettingsRegKey.SetValue("Settings", settingsXml);
                 thisSettingsRegKey.Close();
             }
             catch (Exception)
@@ -228,33 +228,31 @@ namespace Intel.SCS.ACIWizard.Model
         /// <returns>container, which contains all the settings and previous installation state</returns>
         public SCSAssistor.Container GetSettingsContainer(SCSProperties scsProps, SCCMInstallationProperties sccmProps)
         {
-            string cargo = "";
+            string settingsXml = "";
 
             try
             {
                 if (File.Exists(SettingsFileFullPath))
                 {
-                    cargo = File.ReadAllText(SettingsFileFullPath);
+                    settingsXml = File.ReadAllText(SettingsFileFullPath);
                 }
                 else
                 {
                     RegistryKey regKey = Registry.LocalMachine.OpenSubKey(_addonRegistryKey);
                     if (regKey != null)
-                        cargo = regKey.GetValue("Settings").ToString();
+                        settingsXml = regKey.GetValue("Settings").ToString();
                 }
             }
             catch (Exception)
             { }
 
-            if (String.IsNullOrEmpty(cargo))
+            if (String.IsNullOrEmpty(settingsXml))
             {
                 scsProps.AddonVersion = null;
                 return null;
             }
 
-            var cont = SCSAssistor.Thaw(scsProps, sccmProps, cargo);
-           
-            return cont;
+            return SCSAssistor.Thaw(scsProps, sccmProps, settingsXml);
         }
     }
 }

@@ -44,9 +44,9 @@ namespace Intel.SCS.ACIWizard.Model.BLL
                     while ( currentFolder.StartsWith(possiblePackageFolder) && !currentFolder.Equals(possiblePackageFolder + " installation"));
                 }
                 
-                IFeatureEx generateFeatureFromPackageFolder = GenerateFeatureFromPackageFolder(currentFolder);
-                if (generateFeatureFromPackageFolder != null)
-                    found.Add(generateFeatureFromPackageFolder);
+                IFeatureEx feature = GenerateFeatureFromPackageFolder(currentFolder);
+                if (feature != null)
+                    found.Add(feature);
                 
                 folders.RemoveAt(0);
             }
@@ -55,21 +55,21 @@ namespace Intel.SCS.ACIWizard.Model.BLL
         private IFeatureEx GenerateFeatureFromPackageFolder(string folder)
         {
             IFeatureEx featureEx = null;
-            string printFolderName = new DirectoryInfo(folder).Name;
+            string folderName = new DirectoryInfo(folder).Name;
 
-            if (printFolderName.Equals(SCCMConfig.Actions.SCCM_DB_WQL.AMTCommands20.Package.FolderPath.ToLowerInvariant()))
+            if (folderName.Equals(SCCMConfig.Actions.SCCM_DB_WQL.AMTCommands20.Package.FolderPath.ToLowerInvariant()))
             {
                 featureEx = new AMTIntegrationFeature();
             }
-            else if (printFolderName.Equals(SCCMConfig.Actions.SCCM_DB_WQL.PlatformDiscoveryCommand20.Package.FolderPath.ToLowerInvariant()))
+            else if (folderName.Equals(SCCMConfig.Actions.SCCM_DB_WQL.PlatformDiscoveryCommand20.Package.FolderPath.ToLowerInvariant()))
             {
                 featureEx = new PlatformDiscoveryFeature();
             }
-            else if (printFolderName.Equals(SCCMConfig.Actions.SCCM_DB_WQL.FrameworkCommand20.Package.FolderPath.ToLowerInvariant()))
+            else if (folderName.Equals(SCCMConfig.Actions.SCCM_DB_WQL.FrameworkCommand20.Package.FolderPath.ToLowerInvariant()))
             {
                 featureEx = new SCSFrameworkFeature();
             }
-            else if (printFolderName.EndsWith(" installation"))
+            else if (folderName.EndsWith(" installation"))
             {
                 string msifile = Directory.GetFiles(Path.Combine(_root, folder)).FirstOrDefault(x => x.EndsWith(".msi"));
                 if (string.IsNullOrEmpty(msifile))

@@ -8,11 +8,11 @@ namespace Intel.SCS.ACIWizard.Model.DAL
         public static bool ExtractFile(string filename, string destinationFolder)
         {
             Assembly assembly        = Assembly.GetExecutingAssembly();
-            BinaryReader objBincopyExe = null;
+            BinaryReader reader = null;
 
             try
             {
-                objBincopyExe = new BinaryReader(assembly.GetManifestResourceStream(
+                reader = new BinaryReader(assembly.GetManifestResourceStream(
                      string.Format("Intel.SCS.ACIWizard.Resources.{0}", filename))
                      );
 
@@ -22,32 +22,28 @@ namespace Intel.SCS.ACIWizard.Model.DAL
                 throw new System.Exception(Intel.SCS.ACIWizard.Properties.Resources.Cannot_extract_embedded_resource__ + filename, ex);
             }
 
-            using (objBincopyExe)
-                return SaveDLL(objBincopyExe, filename, destinationFolder);
+            using (reader)
+                return SaveDLL(reader, filename, destinationFolder);
 
         }
 
         private static bool SaveDLL(BinaryReader dll, string filename, string destinationFolder)
         {
-            string destPath = destinationFolder;
-            
             try
             {
                 // Folder there or not, not a problem
-                if (!Directory.Exists(destPath))
+                if (!Directory.Exists(destinationFolder))
                 {
-                    Directory.CreateDirectory(destPath);
+                    Directory.CreateDirectory(destinationFolder);
                 }
 
-                string path = Path.Combine(destPath, filename);
+                string path = Path.Combine(destinationFolder, filename);
                 
                 using (FileStream objfilestream = new FileStream(path, FileMode.Create))
                 {
                     objfilestream.SetLength(dll.BaseStream.Length);
                     using (BinaryWriter sw = new BinaryWriter(objfilestream))
                         sw.Write(dll.ReadBytes((int)dll.BaseStream.Length));
-
-                    var fi = new FileInfo(path);
                 };
             }
             catch (System.Exception)

@@ -56,7 +56,7 @@ namespace Intel.SCS.ACIWizard.ViewModel
 
                     foreach (SCCMConfig.Domain.PluginProperties p in c.SCS.Plugins)
                     {
-                        if (p.FeatureName == "Intel AMT")
+                        if (p.FeatureName == SCCMConfig.Domain.FeatureProperties.AMTPluginName)
                            (product.Features[AMTIntegrationFeature.Name] as AMTIntegrationFeature).FromProperties(p, c.InstallSucceeded);
                         else
                            product.Features.Add(p.FeatureName, PluginFeature.FromProperties(p, c.InstallSucceeded));

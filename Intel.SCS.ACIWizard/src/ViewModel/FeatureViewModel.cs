@@ -200,7 +200,7 @@ namespace Intel.SCS.ACIWizard.ViewModel
 			get
 			{
 				var list = iFeature.IsInstalled ? IsUpgradeFlow ? new List<string> { Resources.FeatureActionUpgrade, Resources.FeatureActionRemove } : new List<string> { Resources.FeatureActionNoChange, Resources.FeatureActionRemove, Resources.FeatureActionChange } :
-						iFeature is PluginFeature && iFeature.FeatureName != "Intel AMT" && !iFeature.IsInstalled ? new List<string> { Resources.FeatureActionInstall } :
+						iFeature is PluginFeature && iFeature.FeatureName != SCCMConfig.Domain.FeatureProperties.AMTPluginName && !iFeature.IsInstalled ? new List<string> { Resources.FeatureActionInstall } :
 						iFeature.Task == default(InstallerTask) ? new List<string> { Resources.FeatureActionNoChange, Resources.FeatureActionInstall } :
 						new List<string> { Resources.FeatureActionInstall, Resources.FeatureActionNoChange };
             

@@ -34,7 +34,7 @@ namespace Intel.SCS.ACIWizard.Model.BLL.Features
         {
             get
             {
-                FeatureProperties fp = new PluginProperties("Intel AMT");
+                FeatureProperties fp = new PluginProperties(FeatureProperties.AMTPluginName);
                 AddToFeatureProperties(ref fp);
                 return fp;
             }

@@ -28,10 +28,9 @@ namespace SCSWizardLogic.Utils
 			private static byte[] GetSha256Hash(System.Security.SecureString Password)
 			{
 				Byte[] clearBytes = Encoding.UTF8.GetBytes(RalleNix.Utils.SecureStringUtilities.ConvertToUnsecureString(Password));
-				using (SHA256Managed hashstring = new SHA256Managed())
+				using (SHA256Managed sha256 = new SHA256Managed())
 				{
-					byte[] hash = hashstring.ComputeHash(clearBytes);
-					return hash;
+					return sha256.ComputeHash(clearBytes);
 				}
 
 			}

@@ -294,7 +294,7 @@ namespace SCCMConfig.DAL
             // up as a failed RegQueryInfoKey below.
             regInterface.Open(hKeyRoot, keyPath, false, false, inWow6432Node);
             
-            StringBuilder classNameC = new StringBuilder(RegistryInterface.MaxKeyLength);
+            StringBuilder subKeyNameBuffer = new StringBuilder(RegistryInterface.MaxKeyLength);
             StringBuilder classNameP = new StringBuilder(RegistryInterface.MaxPath);
             uint capacityP = (uint)(RegistryInterface.MaxPath);
 
@@ -319,12 +319,12 @@ namespace SCCMConfig.DAL
                     // Reset on every pass because RegEnumKeyEx overwrites capacity with the length
                     // of the previous name.
                     uint capacity = RegistryInterface.MaxKeyLength;
-                    retVal = RegEnumKeyEx(regInterface.MhKey, idx, classNameC, ref capacity, 0, null, ref cchValue, ref lastWriteTime);
+                    retVal = RegEnumKeyEx(regInterface.MhKey, idx, subKeyNameBuffer, ref capacity, 0, null, ref cchValue, ref lastWriteTime);
                     // An index that fails to enumerate is skipped, so the list can be shorter than
                     // cSubKeys.
                     if (retVal == 0)
                     {
-                        string keyName = classNameC.ToString();
+                        string keyName = subKeyNameBuffer.ToString();
                         subKeyNames.Add(keyName);
                     }
                 }
@@ -355,7 +355,7 @@ namespace SCCMConfig.DAL
             bool isEmptyFieldName = String.IsNullOrEmpty(fieldName);
             bool isEmptyFieldVal = String.IsNullOrEmpty(fieldValue);
             
-            StringBuilder classNameC = new StringBuilder(RegistryInterface.MaxKeyLength);
+            StringBuilder subKeyNameBuffer = new StringBuilder(RegistryInterface.MaxKeyLength);
             StringBuilder classNameP = new StringBuilder(RegistryInterface.MaxPath);
             uint capacityP = (uint)(RegistryInterface.MaxPath);
             
@@ -379,38 +379,38 @@ namespace SCCMConfig.DAL
                 for (uint idx = 0; idx < cSubKeys; idx++)
                 {
                     uint capacity = RegistryInterface.MaxKeyLength;
-                    retVal = RegEnumKeyEx(regInterface.MhKey, idx, classNameC, ref capacity, 0, null, ref cchValue, ref lastWriteTime);
+                    retVal = RegEnumKeyEx(regInterface.MhKey, idx, subKeyNameBuffer, ref capacity, 0, null, ref cchValue, ref lastWriteTime);
                     if (retVal == 0)
                     {
-                        string keyName2 = classNameC.ToString();
+                        string subKeyName = subKeyNameBuffer.ToString();
                         // Example with checkContainString true: keyName "Agent" accepts subkey
                         // "ClientAgent"; with it false, only "Agent" itself matches.
                         if (isEmptyKeyName || 
-                            (!checkContainString && keyName == keyName2) ||
-                            (checkContainString && keyName2.Contains(keyName)))
+                            (!checkContainString && keyName == subKeyName) ||
+                            (checkContainString && subKeyName.Contains(keyName)))
                         {
                             // With no fieldName, the first subkey whose name matches is enough.
                             if (isEmptyFieldName) { regInterface.Close(); return true; }
-                            string retVal2 = null;
+                            string storedValue = null;
                             RegistryInterface regInterface2 = new RegistryInterface();
                             // The subkey is opened by joining keyPath and its name with a
                             // backslash, in the same view as the parent.
-                            retVal = regInterface2.Open(hKeyRoot, (keyPath+"\\"+keyName2), false, false, inWow6432Node);
+                            retVal = regInterface2.Open(hKeyRoot, (keyPath+"\\"+subKeyName), false, false, inWow6432Node);
                             if (retVal == 0)
                             {
                                 // fieldName is read as a string; if it is missing or unreadable,
                                 // the search moves on to the next subkey.
-                                retVal = regInterface2.Read(fieldName, ref retVal2);
+                                retVal = regInterface2.Read(fieldName, ref storedValue);
                                 regInterface2.Close();
                                 if (retVal == 0)
                                 {
                                     // Example: fieldValue "1.2" with containment on matches a
                                     // stored "1.2.3", and fieldValue then becomes "1.2.3".
                                     if (isEmptyFieldVal || 
-                                        (!checkContainString && fieldValue == retVal2) || 
-                                        (checkContainString && retVal2.Contains(fieldValue)))
+                                        (!checkContainString && fieldValue == storedValue) || 
+                                        (checkContainString && storedValue.Contains(fieldValue)))
                                     {
-                                        fieldValue = retVal2;
+                                        fieldValue = storedValue;
                                         regInterface.Close();
                                         return true;
                                     }
@@ -426,15 +426,15 @@ namespace SCCMConfig.DAL
             {
                 // With no fieldName this returns true even if no subkey name matched keyName.
                 if (isEmptyFieldName) { regInterface.Close(); return true; }
-                string retVal2 = null;
-                retVal = regInterface.Read(fieldName, ref retVal2);
+                string storedValue = null;
+                retVal = regInterface.Read(fieldName, ref storedValue);
                 if (retVal == 0)
                 {
                     if (isEmptyFieldVal || 
-                        (!checkContainString && fieldValue == retVal2) ||
-                        (checkContainString && retVal2.Contains(fieldValue)))
+                        (!checkContainString && fieldValue == storedValue) ||
+                        (checkContainString && storedValue.Contains(fieldValue)))
                     {
-                        fieldValue = retVal2;
+                        fieldValue = storedValue;
                         regInterface.Close();
                         return true;
                     }

@@ -13,13 +13,11 @@ namespace SCCMConfig.DAL
         {
             // Get the currently executing assembly.
             Assembly assembly = Assembly.GetExecutingAssembly();
-            string localContent;
             BinaryReader br = new BinaryReader(assembly.GetManifestResourceStream("SCCMConfig.Resources." + fileName));
             byte[] bytes;
             bytes = br.ReadBytes(Convert.ToInt32(br.BaseStream.Length));
             br.Close();
-            localContent = System.Text.Encoding.Default.GetString(bytes);
-            return localContent;
+            return System.Text.Encoding.Default.GetString(bytes);
         }
 
 

@@ -47,26 +47,26 @@ namespace SCCMConfig.DAL {
             var dtFormat = "ddd MMM dd HH:mm:ss.FFF yyyy";
             var dtFormatHour = dtFormat.Replace("Daylight", "Standard");
             var strDateTime = line.Split(new string[] { "<thread=" }, StringSplitOptions.None)[0];
-            var str2 = strDateTime.Split('<')[2];
+            var dateField = strDateTime.Split('<')[2];
             DateTime dateTime;
-            var str = (str2.Split('>')[0]);
-            str = string.Join(" ", str.Split(' ').Take(5).ToArray());
-            if (DateTime.TryParseExact(str, dtFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out dateTime) ||
-                DateTime.TryParseExact(str, dtFormatHour, CultureInfo.InvariantCulture, DateTimeStyles.None, out dateTime))
+            var dateText = (dateField.Split('>')[0]);
+            dateText = string.Join(" ", dateText.Split(' ').Take(5).ToArray());
+            if (DateTime.TryParseExact(dateText, dtFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out dateTime) ||
+                DateTime.TryParseExact(dateText, dtFormatHour, CultureInfo.InvariantCulture, DateTimeStyles.None, out dateTime))
                 return dateTime;
             throw new Exception("Cannot parse date time in colleval.log: " + line);
         }
 
         public bool VerifyCollEvalLogNoError(DateTime latest) {
-            var s1 = "CCollectionSource_SQL::RefreshResults - could not execute SQL cmd";
+            var sqlError = "CCollectionSource_SQL::RefreshResults - could not execute SQL cmd";
             var count = 0;
             foreach (var line in this.Log) {
                 count++;
-                if (line.Contains(s1)) {
+                if (line.Contains(sqlError)) {
                     var logDT = this.ParseLogDT(line);
                     // 5MIN * 40 lines = 200 lines, so if the error occurs in the last 200 lines or less than 5min before latest then return false 
-                    var probability = 200;
-                    if (count + probability >= this.Log.Count() || (logDT.AddMinutes(5) >= latest)) return false;
+                    var lineWindow = 200;
+                    if (count + lineWindow >= this.Log.Count() || (logDT.AddMinutes(5) >= latest)) return false;
                 }
             }
             return true;

@@ -64,14 +64,14 @@ namespace SCCMConfig.DAL
             using RegistryKey regRoot = Registry.LocalMachine.OpenSubKey(_SCCM_Reg_Root, false);
             if (null != regRoot)
             {
-                if (((IList<string>)regRoot.GetSubKeyNames()).Contains("R2") ||
-                    ((IList<string>)regRoot.GetSubKeyNames()).Contains("R3"))
+                if (regRoot.GetSubKeyNames().Contains("R2") ||
+                    regRoot.GetSubKeyNames().Contains("R3"))
                 {
                     return true;
                 }
             }
             List<string> regTempSubKeys = RegistryInterface.GetSubKeys(RegistryInterface.HkeyLocalMachine, false, _SCCM_Reg_Root);
-            return ((IList<string>)regTempSubKeys).Contains("R2") || ((IList<string>)regTempSubKeys).Contains("R3");
+            return regTempSubKeys.Contains("R2") || regTempSubKeys.Contains("R3");
         }
 
         private SCCM_Version GetVersion(WMI_SCCM_Server_DAL wql)
@@ -85,7 +85,7 @@ namespace SCCMConfig.DAL
             {
                 string version_2007_2012 = "";
                 using RegistryKey regRoot = Registry.LocalMachine.OpenSubKey(_SCCM_Reg_Root, false);
-                if ((null != regRoot) && ((IList<string>)regRoot.GetValueNames()).Contains(valueName))
+                if ((null != regRoot) && regRoot.GetValueNames().Contains(valueName))
                 {
                     version_2007_2012 = regRoot.GetValue(valueName).ToString();
                 }
@@ -180,12 +180,12 @@ namespace SCCMConfig.DAL
             var componentServerKeys = RegistryInterface.GetSubKeys(RegistryInterface.HkeyLocalMachine, false, _SCCM_Reg_ComponentServers);
 
             string componentServerValid = componentServerKeys.First(componentServer => isValid(componentServer));
-            string keyinstall = "Installation Directory";
+            string installationValueName = "Installation Directory";
             string pInstallationFolder = null;
             string cPlatform = null;
-            string keyplateform = "Platform";
-            RegistryInterface.QueryKey(RegistryInterface.HkeyLocalMachine, false, _SCCM_Reg_ComponentServers, componentServerValid, true, ref keyinstall, ref pInstallationFolder);
-            RegistryInterface.QueryKey(RegistryInterface.HkeyLocalMachine, false, _SCCM_Reg_ComponentServers, componentServerValid, true, ref keyplateform, ref cPlatform);
+            string platformValueName = "Platform";
+            RegistryInterface.QueryKey(RegistryInterface.HkeyLocalMachine, false, _SCCM_Reg_ComponentServers, componentServerValid, true, ref installationValueName, ref pInstallationFolder);
+            RegistryInterface.QueryKey(RegistryInterface.HkeyLocalMachine, false, _SCCM_Reg_ComponentServers, componentServerValid, true, ref platformValueName, ref cPlatform);
             pArchi = GetArchitecture((cPlatform ?? "").ToLower(), pInstallationFolder);
             return pInstallationFolder;
         }

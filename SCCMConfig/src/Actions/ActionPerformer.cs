@@ -31,9 +31,9 @@ namespace SCCMConfig.Actions {
         /// </summary>
         static ActionPerformer() {
             // this handler resolved loading external dependencies.
-            AppDomain.CurrentDomain.AssemblyResolve += (x, y) => {
+            AppDomain.CurrentDomain.AssemblyResolve += (sender, args) => {
                 try {
-                    var name = y.Name.Split(',')[0] + ".dll";
+                    var name = args.Name.Split(',')[0] + ".dll";
                     using var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(string.Format("SCCMConfig.Resources.{0}", name));
                     if (stream != null) {
                         var block = new byte[stream.Length];
@@ -46,8 +46,7 @@ namespace SCCMConfig.Actions {
                     }
                     string path = Path.Combine(_Props.AdminFolder, "bin");
                     path = Path.Combine(path, name);
-                    Assembly assembly = Assembly.LoadFrom(path);
-                    return assembly;
+                    return Assembly.LoadFrom(path);
                 } catch (Exception) { return null; }
             };
         }
@@ -79,13 +78,12 @@ namespace SCCMConfig.Actions {
                         ))).Ordinal)
                         .ToList();
 
-                    var arrWorkers = _workers.ToArray();
                     Action<IWorker> eventBinder = x => x.WorkerReportProgress +=
-                        (z, y) => {
+                        (sender, e) => {
                             if (ReportActionsProgress != null)
-                                this.ReportActionsProgress(this, new ProgressEventArgs(y.ProgressReport));
+                                this.ReportActionsProgress(this, new ProgressEventArgs(e.ProgressReport));
                         };
-                    foreach (var item in arrWorkers) eventBinder(item);
+                    foreach (var item in _workers) eventBinder(item);
                 }
                 return _workers;
             }
@@ -111,8 +109,8 @@ namespace SCCMConfig.Actions {
             var result = true;
             foreach (var item in Workers) {
                 var mi = item.GetType().GetMethod("DoWork");
-                var tRes = (bool)mi.Invoke(item, new object[] { this.SCCMProperties, this.SCSProperties });
-                result = result ? tRes : false;
+                var workerResult = (bool)mi.Invoke(item, new object[] { this.SCCMProperties, this.SCSProperties });
+                result = result ? workerResult : false;
             }
             return result;
         }
@@ -144,8 +142,7 @@ namespace SCCMConfig.Actions {
         public bool IsACIinstalled()
         {
             var dal = new WMI_SCCM_Server_DAL();
-            var isACIinstalled = dal.IsACIinstalled();
-            return isACIinstalled;
+            return dal.IsACIinstalled();
         }
 
         public bool Are2012AMTMOFimportedFromUI()
@@ -160,8 +157,7 @@ namespace SCCMConfig.Actions {
         public bool Are2012SCSDiscoveryMOFimportedFromUI()
         {
             var dal = new WMI_SCCM_Server_DAL();
-            var isDiscoveryMofImported = dal.Are2012SCSDiscoveryMOFimportedFromUI();
-            return isDiscoveryMofImported;
+            return dal.Are2012SCSDiscoveryMOFimportedFromUI();
         }
     }
 }

@@ -6,8 +6,7 @@ namespace SCCMConfig.Actions.SCCM_DB_WQL {
 
         public static WQLActionsBase CreateInstance(SCCMInstallationProperties pProps, SCSProperties pSCSProps) {
             if (!pProps.Is2012) return new WQLActions2007(pProps, pSCSProps);
-            var wqlg2012 = new WQLActions2012(pProps, pSCSProps);
-            return wqlg2012;
+            return new WQLActions2012(pProps, pSCSProps);
         }
     }
 }

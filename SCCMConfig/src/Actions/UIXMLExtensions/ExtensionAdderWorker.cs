@@ -37,14 +37,12 @@ namespace SCCMConfig.Actions.UIXMLExtensions {
 
         public string GetActionGUIDFolder(string pExtensionFolder) {
             var actionFolder = MergePathOrCreate(pExtensionFolder, "Actions");
-            var actionGuidFolder = MergePathOrCreate(actionFolder, _IntelScsActionGUID);
-            return actionGuidFolder;
+            return MergePathOrCreate(actionFolder, _IntelScsActionGUID);
         }
 
         public string GetNodeGUIDFolder(string pExtensionFolder) {
             var nodeFolder = MergePathOrCreate(pExtensionFolder, "Nodes");
-            var nodeGuidFolder = MergePathOrCreate(nodeFolder, _IntelScsNodeGUID);
-            return nodeGuidFolder;
+            return MergePathOrCreate(nodeFolder, _IntelScsNodeGUID);
         }
 
         /// <summary>
@@ -53,10 +51,8 @@ namespace SCCMConfig.Actions.UIXMLExtensions {
         /// <param name="pSCCMAdminFolder"></param>
         /// <returns></returns>
         public string GetExtensionFolder(string pSCCMAdminFolder) {
-            var AdminFolder = pSCCMAdminFolder;
-            var xmlStorageFolder = MergePathOrCreate(AdminFolder, "XmlStorage");
-            var extensionFolder = MergePathOrCreate(xmlStorageFolder, "Extensions");
-            return extensionFolder;
+            var xmlStorageFolder = MergePathOrCreate(pSCCMAdminFolder, "XmlStorage");
+            return MergePathOrCreate(xmlStorageFolder, "Extensions");
         }
 
         /// <summary>

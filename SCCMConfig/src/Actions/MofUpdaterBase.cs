@@ -292,17 +292,17 @@ namespace SCCMConfig.Actions
             p.Start();
             p.StandardInput.Write("ydf");
             p.StandardInput.Close();
-            var temp = p.StandardOutput.ReadToEnd();
+            var output = p.StandardOutput.ReadToEnd();
             p.WaitForExit(1000 * 60 * 5); //5 Minutes
             if (!p.HasExited)
             {
                 p.Kill();
-                throw new Exception(string.Format(Resources.MofCompilationDidntFinish, com + parameters, temp));
+                throw new Exception(string.Format(Resources.MofCompilationDidntFinish, com + parameters, output));
             }
 
             if (p.ExitCode != 0)
             {
-                throw new Exception(string.Format(Resources.MofCompilationFailed, p.ExitCode, com+parameters, temp));
+                throw new Exception(string.Format(Resources.MofCompilationFailed, p.ExitCode, com+parameters, output));
             }
         }
 
@@ -377,7 +377,7 @@ namespace SCCMConfig.Actions
         /// <summary>
         /// Remove the old MOF script section and its version
         /// </summary>
-        private static void RemoveOldMofData(string mofFile, ref string txt, int extensionStart, int extensionEnd, bool addExtension, string extensionPostfix, string version)
+        private static void RemoveOldMofData(string mofText, ref string txt, int extensionStart, int extensionEnd, bool addExtension, string extensionPostfix, string version)
         {
             string startExtension = string.Format(_SCS_MOF_StartExtentionPart1, extensionPostfix, version);
             string endExtension = string.Format(_SCS_MOF_EndExtentionPart, extensionPostfix);
@@ -407,9 +407,9 @@ namespace SCCMConfig.Actions
                 }
             }
             //if comparison with length 220 returns the MOF file name, indicate MOF 1.x.x and remove its specific mof section
-            else if (txt.Contains(mofFile.Substring(0, _OLD_SCS_MOF_Start_Compare_Index)))
+            else if (txt.Contains(mofText.Substring(0, _OLD_SCS_MOF_Start_Compare_Index)))
             {
-                removeOldScript_start_index = txt.IndexOf(mofFile.Substring(0, _OLD_SCS_MOF_Start_Compare_Index));
+                removeOldScript_start_index = txt.IndexOf(mofText.Substring(0, _OLD_SCS_MOF_Start_Compare_Index));
                 int last_class_definition_object = txt.LastIndexOf(_SCS_MOF_Last_Table_Object);
                 removeOldScript_end_index = txt.IndexOf("};", last_class_definition_object + 1) + 2;
             }
@@ -420,7 +420,7 @@ namespace SCCMConfig.Actions
                 if ((!addExtension && (extensionStart > removeOldScript_start_index || removeOldScript_end_index > extensionEnd)) ||
                     (0 > removeOldScript_start_index || 0 > removeOldScript_end_index || removeOldScript_end_index < removeOldScript_start_index))
                 {
-                    throw new Exception(Resources.OldMofScriptOutOfExtensionScope + mofFile);
+                    throw new Exception(Resources.OldMofScriptOutOfExtensionScope + mofText);
                 }
 
                 txt = txt.Remove(removeOldScript_start_index, removeOldScript_end_index - removeOldScript_start_index);

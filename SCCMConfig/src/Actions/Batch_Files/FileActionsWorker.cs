@@ -36,7 +36,7 @@ namespace SCCMConfig.Actions.Batch_Files
                         }
                         return true;
                     }
-                    List<string> exsisted = GetInstalledFolders(item, pSCSProps.SCCMPackageFolderPath);
+                    List<string> existingFolders = GetInstalledFolders(item, pSCSProps.SCCMPackageFolderPath);
                     EnsureFolder(item, pSCSProps.SCCMPackageFolderPath);
                     ClearFolderFiles(item, pSCSProps.SCCMPackageFolderPath);
                     List<string> folders = item.GetSCCMPackagesSubFolders(pSCSProps.SCCMPackageFolderPath, false);
@@ -52,7 +52,7 @@ namespace SCCMConfig.Actions.Batch_Files
                         foreach (var folder in folders)
                         {
                             var destinationPath = folder;
-                            if (exsisted.Contains(folder))
+                            if (existingFolders.Contains(folder))
                             {
                                 if (backupNeeded)
                                 {
@@ -66,7 +66,7 @@ namespace SCCMConfig.Actions.Batch_Files
                             }
                             if (!item.IsSFPlugin || item.IsActionFolder(folder))
                             {
-                                ExtrcatResources(item, destinationPath, resourceFolder, pSCCMProps);
+                                ExtractResources(item, destinationPath, resourceFolder, pSCCMProps);
                             }
                             if (!item.IsActionFolder(folder))
                             {
@@ -76,7 +76,7 @@ namespace SCCMConfig.Actions.Batch_Files
                     }
                     if (backupNeeded)
                     {
-                        foreach (var folder in exsisted)
+                        foreach (var folder in existingFolders)
                         {
                             if (((!string.IsNullOrEmpty(item.PathToSourceFiles)) &&
                                 Path.GetDirectoryName(item.PathToSourceFiles).Equals(folder, StringComparison.InvariantCultureIgnoreCase)) || item.IsActionFolder(folder) || backedup.Contains(folder))
@@ -97,7 +97,7 @@ namespace SCCMConfig.Actions.Batch_Files
         #endregion Override Actions
 
         #region Private Actions
-        private void ExtrcatResources(FeatureProperties featureProperties, string destfolder, string resourceFolder, SCCMInstallationProperties pSCCMProps)
+        private void ExtractResources(FeatureProperties featureProperties, string destfolder, string resourceFolder, SCCMInstallationProperties pSCCMProps)
         {
             string resourceFile;
             foreach (var file in Assembly.GetExecutingAssembly().GetManifestResourceNames().Where(x => x.Contains(resourceFolder)))
@@ -133,17 +133,17 @@ namespace SCCMConfig.Actions.Batch_Files
             }
         }
 
-        private void Uninstall(string PackageFolder)
+        private void Uninstall(string packageFolder)
         {
             if (WorkerReportProgress != null)
             {
-                WorkerReportProgress.Invoke(this, new ProgressEventArgs(string.Format(" - Removing package files from {0} folder...", PackageFolder)));
+                WorkerReportProgress.Invoke(this, new ProgressEventArgs(string.Format(" - Removing package files from {0} folder...", packageFolder)));
             }
             try
             {
-                Directory.GetFiles(PackageFolder).ToList().ForEach(File.Delete);
-                new DirectoryInfo(PackageFolder).GetDirectories().Select(x => x.FullName).ToList().ForEach(x => Directory.Delete(x, true));
-                Directory.Delete(PackageFolder);
+                Directory.GetFiles(packageFolder).ToList().ForEach(File.Delete);
+                new DirectoryInfo(packageFolder).GetDirectories().Select(x => x.FullName).ToList().ForEach(x => Directory.Delete(x, true));
+                Directory.Delete(packageFolder);
             }
             catch (Exception)
             { }

@@ -67,24 +67,24 @@ namespace SCCMConfig.Actions.MofUpdater {
 			if ( false == _SCSProps.AllFeatureProperties.Any(y => y.FeatureName.Equals("Intel AMT", StringComparison.InvariantCultureIgnoreCase)) )	return true;
 
 			FeatureProperties feat = _SCSProps.AllFeatureProperties.First(y => y.FeatureName.Equals("Intel AMT", StringComparison.InvariantCultureIgnoreCase));
-			string str = feat.FeatureName;
+			string currentName = feat.FeatureName;
 			// On upgrade, the removal pass looks for sections written under the former feature
 			// name, while the install pass writes them under the current name.
-			string init = (feat.ToUpgrade) ? feat.FormerFeatureName : feat.FeatureName;
+			string removedName = (feat.ToUpgrade) ? feat.FormerFeatureName : feat.FeatureName;
 
 			// An upgrade sets both branches, so it runs removal and then re-adding in that order.
 			if ( feat.ToRemove || feat.ToUpgrade )
 				rc = (
 					rc &&
-					UpdateSpecificMoFfile(configuration_mof, true, false, init) &&
-					UpdateSpecificMoFfile(sms_def_mof, true, true, init)
+					UpdateSpecificMoFfile(configuration_mof, true, false, removedName) &&
+					UpdateSpecificMoFfile(sms_def_mof, true, true, removedName)
 				);
 
 			if ( feat.ToInstall || feat.ToUpgrade )
 				rc = (
 					rc &&
-					UpdateSpecificMoFfile(configuration_mof, false, false, str) &&
-					UpdateSpecificMoFfile(sms_def_mof, false, true, str)
+					UpdateSpecificMoFfile(configuration_mof, false, false, currentName) &&
+					UpdateSpecificMoFfile(sms_def_mof, false, true, currentName)
 				);
 
 			return rc;

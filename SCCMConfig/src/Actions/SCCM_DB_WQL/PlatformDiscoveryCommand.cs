@@ -134,7 +134,7 @@ namespace SCCMConfig.Actions.SCCM_DB_WQL {
           BatchFileArgsCreator =
             remote
               ? new SCCMCommand.ScriptArgsCreator((feature, scs, sccm) => string.Format(" \"{0}\"", scs.RCSServerAddress))
-              : new SCCMCommand.ScriptArgsCreator((FeatureProperties, scs, sccm) => ""),
+              : new SCCMCommand.ScriptArgsCreator((feature, scs, sccm) => ""),
           LogFilePath = @"""" + _exePath + @".log""",
           Collections = PluginHardwareExists(
           (DynamicSolutions.Any()) ? DynamicSolutions : null, OnlyRemoveSolutions),

@@ -47,7 +47,7 @@ namespace SCCMConfig.Actions.SCCM_DB_WQL
             return list;
         }
 
-        private static List<Collection> CreateCollections(List<KeyValuePair<string, string>> localPlugins, bool RemoveOnly)
+        private static List<Collection> CreateCollections(List<KeyValuePair<string, string>> localPlugins, bool removeOnly)
         {
             List<Collection> collections = new List<Collection> { colAllMSSystems };
             foreach (KeyValuePair<string, string> vPlugin in localPlugins)
@@ -60,7 +60,7 @@ namespace SCCMConfig.Actions.SCCM_DB_WQL
                         {
                             new Query { Description = "Intel: All systems with " + vPlugin.Key + " hardware.", Rule = "select * from SMS_R_System inner join SMS_G_System_Intel_Intel_SCS_Discovery_1_0 on SMS_G_System_Intel_Intel_SCS_Discovery_1_0.ResourceId = SMS_R_System.ResourceId where SMS_G_System_Intel_Intel_SCS_Discovery_1_0.Exists = '1' and SMS_G_System_Intel_Intel_SCS_Discovery_1_0.SolutionGUID = '" + vPlugin.Value + "'" }
                         },
-                    RemoveOnly = RemoveOnly
+                    RemoveOnly = removeOnly
                 });
             }
             return collections;

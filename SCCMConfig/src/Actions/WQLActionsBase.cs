@@ -164,13 +164,13 @@ namespace SCCMConfig.Actions
         //-----------------------------------------------------------
         public DateTime EnforceImmediateHardwareInventory(string username, SecureString password)
         {
-            SCCMLogParser colllogparser = new SCCMLogParser(_SCCMProps.CollEvalLogFullPath);
+            SCCMLogParser collEvalLog = new SCCMLogParser(_SCCMProps.CollEvalLogFullPath);
 
             try
             {
                 // Update the log model prior to logging data; and get latest log row from log
-                string latest = colllogparser.Log[colllogparser.Log.Length - 1];
-                DateTime dtLatest = colllogparser.ParseLogDT(latest);
+                string latest = collEvalLog.Log[collEvalLog.Log.Length - 1];
+                DateTime dtLatest = collEvalLog.ParseLogDT(latest);
 
 
 
@@ -293,7 +293,7 @@ namespace SCCMConfig.Actions
             }
 
 
-            return colllogparser.ParseLogDT(colllogparser.Log[colllogparser.Log.Length - 1]);
+            return collEvalLog.ParseLogDT(collEvalLog.Log[collEvalLog.Log.Length - 1]);
         } // End of EnforceImmediateHardwareInventory method
 
 
@@ -760,11 +760,11 @@ namespace SCCMConfig.Actions
 
             //---------------------------
             // Request a refresh of the parent collection
-            IResultObject temp = _Connection.GetInstance("SMS_Collection.CollectionID='" + EscapeWqlString(existingParentCollectionID) + "'");
+            IResultObject parentCollection = _Connection.GetInstance("SMS_Collection.CollectionID='" + EscapeWqlString(existingParentCollectionID) + "'");
 
             Dictionary<string, object> inParam = new Dictionary<string, object>() { { "IncludeSubCollections", false } };
 
-            temp.ExecuteMethod("RequestRefresh", inParam);
+            parentCollection.ExecuteMethod("RequestRefresh", inParam);
 
 
             return IDList;
@@ -885,7 +885,7 @@ namespace SCCMConfig.Actions
         {
             try
             {
-                Dictionary<string, object> inParams1 = new Dictionary<string, object>();
+                Dictionary<string, object> inParams = new Dictionary<string, object>();
 
                 IResultObject program = _Connection.CreateInstance("SMS_TaskSequencePackage");
                 program["Name"].StringValue = taskName;
@@ -893,10 +893,10 @@ namespace SCCMConfig.Actions
 
                 program["ProgramFlags"].IntegerValue = 152089616;
 
-                inParams1.Add("TaskSequence", taskSequence);
-                inParams1.Add("TaskSequencePackage", program);
+                inParams.Add("TaskSequence", taskSequence);
+                inParams.Add("TaskSequencePackage", program);
 
-                _Connection.ExecuteMethod("SMS_TaskSequencePackage", "SetSequence", inParams1);
+                _Connection.ExecuteMethod("SMS_TaskSequencePackage", "SetSequence", inParams);
 
                 Report("Created Task Sequence Package: " + taskName);
 
@@ -1249,12 +1249,12 @@ namespace SCCMConfig.Actions
             {
                 IResultObject queryResults = _Connection.QueryProcessor.ExecuteQuery(pQuery);
 
-                foreach (var _ in queryResults)
+                foreach (var result in queryResults)
                 {
                     count++;
                     if (count > 0)
                     {
-                        obj = (IResultObject)_;
+                        obj = (IResultObject)result;
                         break;
                     }
                 }
@@ -1285,12 +1285,12 @@ namespace SCCMConfig.Actions
         }
 
 
-        /// <param name="QuryName">Collection Rule (criteria) name. will get indirectly through rule query which the criteria has</param>
+        /// <param name="queryName">Collection Rule (criteria) name. will get indirectly through rule query which the criteria has</param>
         /// <param name="substring">When false, will match Name EXACTLY ( = ), for TRUE, will do a LIKE.</param>
-        public IResultObject GetQuery(string QuryName, bool substring = false)
+        public IResultObject GetQuery(string queryName, bool substring = false)
         {
             // NOTE: must use Name without full description prefix
-            string pQuery = substring ? string.Format("select * from SMS_CollectionRuleQuery where RuleName LIKE '%{0}%'", EscapeWqlString(QuryName)) : string.Format("select * from SMS_CollectionRuleQuery where RuleName='{0}'", EscapeWqlString(QuryName));
+            string pQuery = substring ? string.Format("select * from SMS_CollectionRuleQuery where RuleName LIKE '%{0}%'", EscapeWqlString(queryName)) : string.Format("select * from SMS_CollectionRuleQuery where RuleName='{0}'", EscapeWqlString(queryName));
 
             IResultObject obj = null;
 

@@ -427,10 +427,10 @@ namespace SCCMConfig.Domain
     /// </summary>
     public class PluginProperties : FeatureProperties
     {
-        public PluginProperties(string pFeautreName)
+        public PluginProperties(string pFeatureName)
         {
-            this.FeatureName = pFeautreName;
-            this.FormerFeatureName = pFeautreName;
+            this.FeatureName = pFeatureName;
+            this.FormerFeatureName = pFeatureName;
         }
 
         public PluginProperties()

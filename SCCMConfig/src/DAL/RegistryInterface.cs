@@ -192,7 +192,7 @@ namespace SCCMConfig.DAL
                 // RegCreateKeyEx opens the key if it exists and creates it otherwise, non-volatile
                 // since dwOptions is 0.
                 return RegCreateKeyEx(hKeyRoot, pszPath, 0, null,
-                                0, security, 0, ref _mhKey, ref dwDisposition);
+                                RegOptionNonVolatile, security, 0, ref _mhKey, ref dwDisposition);
             }
             return RegOpenKeyEx(hKeyRoot, pszPath, 0, security, ref _mhKey);
         }

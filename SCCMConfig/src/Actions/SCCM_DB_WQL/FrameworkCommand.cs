@@ -86,7 +86,6 @@ namespace SCCMConfig.Actions.SCCM_DB_WQL {
     }
 
     public SCCMCommand Install(bool remote) {
-      var tss = SCCMCommandImpl.GetMSISuccessCodes();
       return
         new SCCMCommand {
           Solution = ACISolutions.Framework,
@@ -95,7 +94,7 @@ namespace SCCMConfig.Actions.SCCM_DB_WQL {
             Name = "Intel SCS: " + _name + " Installation",
             Description = "Installs " + _name + ".",
           },
-          TSSuccessCodes = tss,
+          TSSuccessCodes = SCCMCommandImpl.GetMSISuccessCodes(),
           Package = Package,
           BatchFilePath = SCCMCommandImpl.GetMSICommand(_msiPath),
           BatchFileArgsCreator = (feature, scs, sccm) => "",

@@ -118,7 +118,6 @@ namespace SCCMConfig.Actions.SCCM_DB_WQL {
 
 
     public SCCMCommand Install(bool remote) {
-      var tss = SCCMCommandImpl.GetPDSuccessCodes();
       return
         new SCCMCommand {
           Solution = ACISolutions.PlaformDiscovery,
@@ -128,7 +127,7 @@ namespace SCCMConfig.Actions.SCCM_DB_WQL {
             Description =
               "Run the discovery script with the Platform Discovery.",
           },
-          TSSuccessCodes = tss,
+          TSSuccessCodes = SCCMCommandImpl.GetPDSuccessCodes(),
           Package = Package,
           BatchFilePath = @"DiscoverAll.bat",
           BatchFileArgsCreator =

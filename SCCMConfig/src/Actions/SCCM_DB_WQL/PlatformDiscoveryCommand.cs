@@ -118,7 +118,6 @@ namespace SCCMConfig.Actions.SCCM_DB_WQL {
 
 
     public SCCMCommand Install(bool remote) {
-      var tss = SCCMCommandImpl.GetPDSuccessCodes();
       return
         new SCCMCommand {
           Solution = ACISolutions.PlaformDiscovery,
@@ -128,13 +127,13 @@ namespace SCCMConfig.Actions.SCCM_DB_WQL {
             Description =
               "Run the discovery script with the Platform Discovery.",
           },
-          TSSuccessCodes = tss,
+          TSSuccessCodes = SCCMCommandImpl.GetPDSuccessCodes(),
           Package = Package,
           BatchFilePath = @"DiscoverAll.bat",
           BatchFileArgsCreator =
             remote
               ? new SCCMCommand.ScriptArgsCreator((feature, scs, sccm) => string.Format(" \"{0}\"", scs.RCSServerAddress))
-              : new SCCMCommand.ScriptArgsCreator((FeatureProperties, scs, sccm) => ""),
+              : new SCCMCommand.ScriptArgsCreator((feature, scs, sccm) => ""),
           LogFilePath = @"""" + _exePath + @".log""",
           Collections = PluginHardwareExists(
           (DynamicSolutions.Any()) ? DynamicSolutions : null, OnlyRemoveSolutions),

@@ -16,6 +16,7 @@ namespace SCCMConfig.Domain {
             Container cApsule = new Container() { SCS = scsProperties, SCCM = sccmInstallationProperties, InstallSucceeded = installSucceeded };
             
             foreach (FeatureProperties fp in cApsule.SCS.AllFeatureProperties) {
+                // Bug# fix - 39419
                 fp.IsInstalled = (fp.Task == FeatureProperties.FeatureTask.Install && installSucceeded) || fp.Task == FeatureProperties.FeatureTask.Reinstall || fp.Task == FeatureProperties.FeatureTask.Upgrade || (fp.Task == FeatureProperties.FeatureTask.Preserve && fp.IsInstalled) ? true : !installSucceeded ? fp.IsInstalled : false;
 
                 if (!fp.IsInstalled) fp.PathToSourceFiles = string.Empty;
@@ -23,7 +24,7 @@ namespace SCCMConfig.Domain {
                     continue;
 
                 var packageFolderPath = fp.GetSCCMPackagesSubFolders(cApsule.SCS.SCCMPackageFolderPath, false).First(x => !fp.IsActionFolder(x));
-                // Keep filename that only exist in the right corresponding package
+                // Keep filename that only exist in the right corresponding package (bug# 178371)
                 fp.PathToSourceFiles = Directory.Exists(fp.PathToSourceFiles) ? packageFolderPath : Path.Combine(packageFolderPath, new FileInfo(fp.PathToSourceFiles).Name);
 
                 //in this case the object type is Plugin, so change the corresponding param         (3.12.13)
@@ -57,10 +58,10 @@ namespace SCCMConfig.Domain {
                 if (reader != null)
                     reader.Close();
             }
-            // Restoring the original installed value
+            // Correcting bug# 42567 - Restoring the original installed value
             foreach (FeatureProperties fp in cApsule.SCS.AllFeatureProperties) {
                 fp.InstalledWithRCSIntegration = fp.RCSIntegration;
-                // Restoring the ProfileNameToRemove value
+                // Bug# 179239 - Restoring the ProfileNameToRemove value
                 if (fp is PluginProperties) (fp as PluginProperties).ProfileNameToRemove = (fp as PluginProperties).ProfileName;
             }
             // Restore the relevant values to the given properties
